@@ -1,0 +1,21 @@
+using System;
+
+// ReSharper disable CheckNamespace
+
+namespace System.Web.Mvc.Sencha.Direct
+// ReSharper restore CheckNamespace
+{
+    /// <summary>
+    /// Возникает, когда сервер не может корректно интерпретировать входные параметры, заданные клиентом, для вызова метода exec.
+    /// </summary>
+    public class RequestsDeserializationException : RoutingException
+    {
+        /// <summary>
+        /// Конструктор.
+        /// </summary>
+        public RequestsDeserializationException(Exception innerException)
+            : base(Loc.GetString("Exception_DirectRequestDeserializationException"), innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System.Text;
+
+namespace System.Web.Mvc.Sencha.Serialization {
+    class JsonStringBuilderWriter : JsonWriterBase {
+        StringBuilder m_jsString;
+
+        public JsonStringBuilderWriter(StringBuilder builder) {
+            if (builder == null)
+                throw new ArgumentNullException("builder");
+            m_jsString = builder;
+        }
+
+        public override void Flush() { }
+
+        public override void WriteInternal(string str) {
+            m_jsString.Append(str);
+        }
+
+        public override void WriteInternal(char sym) {
+            m_jsString.Append(sym);
+        }
+    }
+}

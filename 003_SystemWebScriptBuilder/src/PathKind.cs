@@ -1,0 +1,8 @@
+namespace System.Web.ScriptBuilder {
+   enum PathKind {
+      FilePath,
+      DirectoryPath,
+      DirectoryWithMask,
+      Unknown
+   }
+}

@@ -1,0 +1,20 @@
+using System.Web.Compilation;
+using System.Web.UI;
+
+namespace System.Web.ScriptBuilder {
+   public class ScriptLinkerFactory : IHttpHandlerFactory {
+      public virtual IHttpHandler GetHandler(HttpContext context, string requestType, string virtualPath, string path) {
+         return this.GetHandlerHelper(context, requestType, virtualPath, path);
+      }
+      private IHttpHandler GetHandlerHelper(HttpContext context, string requestType, string virtualPath, string physicalPath) {
+         var js = BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase)) as ScriptLinkerBase;
+         if (js == null) {
+            return null;
+         }
+         return js;
+      }
+
+      public virtual void ReleaseHandler(IHttpHandler handler) {
+      }
+   }
+}
