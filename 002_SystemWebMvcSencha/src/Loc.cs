@@ -10,7 +10,7 @@ namespace System.Web.Mvc.Sencha {
 
         internal static string GetString(string name, params object[] args) {
 
-            string format = Resources.ResourceManager.GetString(name) ?? name;
+            string format = Properties.Resources.ResourceManager.GetString(name) ?? name;
 
             if(args != null && args.Length > 0) {
                 return String.Format(format, args);

@@ -54,7 +54,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
             if (metadataMember == null)
                 throw new ArgumentNullException("metadataMember");
 
-            MemberInfo type = ToMember(metadataMember);
+            System.Reflection.MemberInfo type = ToMember(metadataMember);
             return type.GetCustomAttributes(true).Cast<Attribute>().ToArray();
         }
 
@@ -68,7 +68,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
             if (metadataMember == null)
                 throw new ArgumentNullException("metadataMember");
 
-            MemberInfo type = ToMember(metadataMember);
+            System.Reflection.MemberInfo type = ToMember(metadataMember);
             return type.Name;
         }
 
@@ -107,7 +107,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
             if (metadataMember == null)
                 throw new ArgumentNullException("memberInstance");
 
-            MemberInfo member = ToMember(metadataMember);
+            System.Reflection.MemberInfo member = ToMember(metadataMember);
             if (member is PropertyInfo)
             {
                 return ((PropertyInfo)member).PropertyType;
@@ -132,7 +132,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
             if (metadataMember == null)
                 throw new ArgumentNullException("memberInstance");
 
-            MemberInfo member = ToMember(metadataMember);
+            System.Reflection.MemberInfo member = ToMember(metadataMember);
             if (member is PropertyInfo)
             {
                 return ((PropertyInfo)member).GetSetMethod(IncludePrivateMembers) == null;
@@ -159,7 +159,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
                 if (memberInstance == null)
                     throw new ArgumentNullException("memberInstance");
 
-                MemberInfo info = ToMember(memberInstance);
+                System.Reflection.MemberInfo info = ToMember(memberInstance);
 
                 if (info is PropertyInfo)
                 {
@@ -185,7 +185,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
                 if (memberInstance == null)
                     throw new ArgumentNullException("memberInstance");
 
-                MemberInfo info = ToMember(memberInstance);
+                System.Reflection.MemberInfo info = ToMember(memberInstance);
                 if (info is PropertyInfo)
                 {
                     ((PropertyInfo)info).SetValue(component, value, null);
@@ -211,7 +211,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
 
         #region --- Type Convertions ---
 
-        private static Exception WrongMemberException(MemberInfo member)
+        private static Exception WrongMemberException(System.Reflection.MemberInfo member)
         {
             return new ArgumentException(
                 Loc.GetString("Exception_WrongMemberTypeFieldOrPropertyExpected", member.GetType().FullName), "memberInstance");
@@ -229,15 +229,15 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
             return result;
         }
 
-        private static MemberInfo ToMember(object contractedObject)
+        private static System.Reflection.MemberInfo ToMember(object contractedObject)
         {
             if (contractedObject == null)
                 throw new ArgumentNullException("contractedObject");
 
-            MemberInfo result = contractedObject as MemberInfo;
+            System.Reflection.MemberInfo result = contractedObject as System.Reflection.MemberInfo;
             if (result == null)
                 throw new ArgumentException(
-                    Loc.GetString("Exception_ArgumentTypeMismatch", contractedObject.GetType(), typeof(MemberInfo)), "contractedObject");
+                    Loc.GetString("Exception_ArgumentTypeMismatch", contractedObject.GetType(), typeof(System.Reflection.MemberInfo)), "contractedObject");
             return result;
         }
         #endregion
