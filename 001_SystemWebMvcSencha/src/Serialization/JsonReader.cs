@@ -101,7 +101,8 @@ namespace System.Web.Mvc.Sencha.Serialization
             Advance();
             // Colons and commas are treated like whitespace, so [1,,2] and [1 2] tokenize the same
             // as [1,2].
-            while (!IsEnd() && (Char.IsWhiteSpace(Symbol()) || Symbol() == ':' || Symbol() == ','))
+            // The byte-order mark that the stream writer puts first is skipped like whitespace.
+            while (!IsEnd() && (Char.IsWhiteSpace(Symbol()) || Symbol() == ':' || Symbol() == ',' || Symbol() == '\uFEFF'))
                 Advance();
             // Token and Value are cleared before reading, so when false is returned at end of
             // input, Token is None and Value is null.
@@ -126,7 +127,8 @@ namespace System.Web.Mvc.Sencha.Serialization
                     break;
                 case 't':
                     // Look compares from the current character and restores the position either
-                    // way; Skip(4) then advances four characters from the 't'. A word such as
+                    // way; Skip(4) then leaves the cursor on the 'e', the word's last character, as
+                    // every literal leaves it for the next ReadNext's Advance. A word such as
                     // 'tiger' does not match and is read as an unquoted literal.
                     if (Look("true"))
                     {
@@ -611,8 +613,9 @@ namespace System.Web.Mvc.Sencha.Serialization
         /// <param name="symbolsToSkip"></param>
         protected override void Skip(int symbolsToSkip)
         {
-            // Each step goes through Advance, so skipped characters are also buffered or replayed.
-            while (symbolsToSkip-- > 0)
+            // The current character counts as the first one skipped. Each step goes through
+            // Advance, so skipped characters are also buffered or replayed.
+            while (--symbolsToSkip > 0)
                 Advance();
         }
         #endregion

@@ -232,7 +232,8 @@ namespace System.Web.Mvc.Sencha.Serialization
                 return;
             }
 
-            ContractTypeInfo contract = GetKnownType(valueType);
+            // the value's own type, so that a derived object keeps its members behind a base-typed member
+            ContractTypeInfo contract = GetKnownType(value.GetType());
             m_writer.Write(JsonToken.ObjectBegin, null);
             foreach (MemberInfo member in contract.Members)
             {
@@ -408,14 +409,14 @@ namespace System.Web.Mvc.Sencha.Serialization
                 return ReadPrimitive(type);
             }
 
-            if (IsCollection(type))
-            {
-                return ReadArray(type, GetElementType(type));
-            }
-
             if (IsDictionary(type) || (type == typeof(object)))
             {
                 return ReadDictionary(type);
+            }
+
+            if (IsCollection(type))
+            {
+                return ReadArray(type, GetElementType(type));
             }
 
             return ReadObject(type);

@@ -190,6 +190,12 @@ namespace System.Web.Mvc.Sencha.Serialization
         private object PopulateDictionary(Type dictionaryType, Type keyType, Dictionary<string, object> source)
         {
             object target = null;
+            object result = null;
+
+            if (dictionaryType == typeof(object))
+            {
+                return source;
+            }
 
             if (dictionaryType == typeof(IDictionary))
             {
@@ -201,7 +207,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                     dictionaryType.GetGenericTypeDefinition() == typeof(Dictionary<,>))
                 {
                     dictionaryType = typeof(Dictionary<,>).MakeGenericType(dictionaryType.GetGenericArguments());
-                    target = GenericDictionaryWrap.Create(CreateInstance(dictionaryType));
+                    target = GenericDictionaryWrap.Create(result = CreateInstance(dictionaryType));
                 }
             }
 
@@ -210,7 +216,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                 target = CreateInstance(dictionaryType);
                 if (dictionaryType.IsInstantiationOf(typeof(IDictionary<,>)))
                 {
-                    target = GenericDictionaryWrap.Create(target);
+                    target = GenericDictionaryWrap.Create(result = target);
                 }
             }
 
@@ -233,7 +239,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                     object key = Convert.ChangeType(keyMember.Key, keyType, NumberFormat);
                     dicTo[key] = keyMember.Value;
                 }
-                return dicTo;
+                return result;
             }
 
             throw new SerializationException(Loc.GetString("Exception_CantPopulateDictionary", dictionaryType));

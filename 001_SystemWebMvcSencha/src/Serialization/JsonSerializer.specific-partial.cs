@@ -34,7 +34,7 @@ namespace System.Web.Mvc.Sencha.Serialization
             typeof(Guid),
             typeof(String),
             typeof(TimeSpan),
-            typeof(decimal),
+            typeof(ulong),
             typeof(Stream),
             typeof(Uri),
         };

@@ -32,9 +32,11 @@ namespace System.Web.Mvc.Sencha.Serialization
             this.ReadNext();
         }
 
+        bool m_isEnd = false;
+
         protected override bool IsEnd()
         {
-            return (m_reader.BaseStream.Position >= m_reader.BaseStream.Length);
+            return m_isEnd;
         }
 
         protected override void StorePosition()
@@ -55,7 +57,9 @@ namespace System.Web.Mvc.Sencha.Serialization
 
         protected override void Advance()
         {
-            m_curSym = m_reader.ReadChar();
+            // The end is met when no character is left to read, not when the last one is read.
+            m_isEnd = m_reader.BaseStream.Position >= m_reader.BaseStream.Length;
+            if (!m_isEnd) m_curSym = m_reader.ReadChar();
         }
 
         protected override void Skip(Int32 symbolsToSkip)

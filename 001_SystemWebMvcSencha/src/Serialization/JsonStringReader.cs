@@ -52,7 +52,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
         protected override void Skip(Int32 symbolsToSkip)
         {
-            m_position += symbolsToSkip; 
+            m_position += symbolsToSkip - 1;
         }
     }
 }

@@ -26,7 +26,7 @@ namespace System.Web.Mvc.Sencha.Serialization
             }
             // hack checking for generic interface here to compare eavrything else below correctly
             // because GetInterfaces() method returns all interfaces on all inheritance levels
-            if (openGenericType.IsInterface != competedType.IsInterface) 
+            if (competedType.IsInterface && !openGenericType.IsInterface) 
 	        {
                 return null;
 	        }
