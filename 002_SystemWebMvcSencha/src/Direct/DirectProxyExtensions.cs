@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Web.Mvc.Html;
 using System.ComponentModel;
 using System.Web.Mvc.Sencha.Serialization;
-using System.Web.Mvc.Sencha.Ajax;
 
 namespace System.Web.Mvc.Sencha.Direct
 {
@@ -108,52 +107,5 @@ namespace System.Web.Mvc.Sencha.Direct
         {
             return String.Format("Error: {1}, {0}", Message, Name);
         }
-    }
-
-    public class JsonModelBinder : System.Web.Mvc.IModelBinder
-    {
-        public static readonly JsonModelBinder Default = new JsonModelBinder();
-
-        public object BindModel(ControllerContext controllerContext, ModelBindingContext bindingContext)
-        {
-            ValueProviderResult value = bindingContext.ValueProvider.GetValue(bindingContext.ModelName);
-            if (value == null) return null;
-
-            string str_value = Convert.ToString(value.AttemptedValue);
-            if (str_value == "null") return null;
-
-            Type model = bindingContext.ModelType;
-            System.Runtime.Serialization.XmlObjectSerializer serializer = null;
-            if (controllerContext.Controller is DirectController)
-                serializer = (controllerContext.Controller as DirectController).CreateSerializer(model);
-            else
-                serializer = Serialization.Json.SerializerFactory.CreateSerializer(model);
-            return serializer.ReadObject(str_value);
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Interface | AttributeTargets.Parameter, AllowMultiple = false, Inherited = false)]
-    public class JsonAttribute : CustomModelBinderAttribute
-    {
-        public override IModelBinder GetBinder()
-        {
-            return JsonModelBinder.Default;
-        }
-    }
-
-    [DataContract]
-    public class RemotingAction
-    {
-        [DataMember(Name = "name")]
-        public string Name { get; set; }
-
-        [DataMember(Name = "len")]
-        public int ParameterCount { get; set; }
-
-        [DataMember(Name = "formHandler")]
-        public bool IsFormAction { get; set; }
-
-        [DataMember(Name = "paramNames")]
-        public string[] ParameterNames { get; set; }
     }
 }

@@ -3,8 +3,6 @@ namespace System.Web.Mvc.Sencha.Direct
 	using System.Diagnostics.CodeAnalysis;
 	using System.Runtime.Serialization;
 	using System.Web.Routing;
-	using System.Web.Mvc.Sencha.Direct.Msft.Web;
-	using System.Web.Mvc.Sencha.Base;
 	using System.Web.Mvc.Sencha.Serialization;
 
 	/// <summary>
@@ -91,6 +89,10 @@ namespace System.Web.Mvc.Sencha.Direct
 
 		public static DirectRequest Capture(HttpContextBase httpContextBase)
 		{
+			// the form's own fields, but the Direct ones, are the parameters of the action
+			var form = httpContextBase.Request.Form;
+			var names = Array.FindAll(form.AllKeys, name => name != null && Array.IndexOf(
+				new[] { RequestFormTransactionId, RequestFormAction, RequestFormMethod, RequestFormUpload, RequestFormType }, name) < 0);
 			return new DirectRequest
 			{
 				Action = httpContextBase.Request[RequestFormAction] ?? string.Empty,
@@ -99,7 +101,8 @@ namespace System.Web.Mvc.Sencha.Direct
 				IsUpload = Convert.ToBoolean(httpContextBase.Request[RequestFormUpload]),
 				IsForm = true,
 				TransactionId = Convert.ToInt32(httpContextBase.Request[RequestFormTransactionId]),
-				Data = null
+				ParameterNames = names,
+				Data = Array.ConvertAll(names, name => form[name])
 			};
 		}
 	}

@@ -1,5 +1,4 @@
 using System.Web.Mvc.Sencha.Serialization;
-using System.Web.Mvc.Sencha.Ajax;
 using System.Runtime.Serialization;
 using System.Web.Routing;
 using System.Linq;
@@ -185,6 +184,9 @@ namespace System.Web.Mvc.Sencha.Direct
             if (controller is ControllerBase) {
                 var cc = new ControllerContext(fake_context, routeData, controller as ControllerBase);
                 (controller as ControllerBase).ControllerContext = cc;
+                // MVC 3 takes the form's keys from the current request, not from the fake one, so the call's parameters are handed on first
+                (controller as ControllerBase).ValueProvider = new ValueProviderCollection {
+                    new NameValueCollectionValueProvider(routeForm, System.Globalization.CultureInfo.CurrentCulture), ValueProviderFactories.Factories.GetValueProvider(cc) };
             }
             controller.Execute(context);
 
@@ -407,7 +409,7 @@ namespace System.Web.Mvc.Sencha.Direct
             }
 
             public override byte[] BinaryRead(int count) {
-                return EmptyStream.GetBuffer();
+                return EmptyStream.ToArray();
             }
 
             public override Stream InputStream {
@@ -424,7 +426,7 @@ namespace System.Web.Mvc.Sencha.Direct
                         textWriter.Write(this.HttpMethod + " " + this.Path);
                         string queryString = this.Url.Query;
                         if (!string.IsNullOrEmpty(queryString))
-                            textWriter.Write("?" + queryString);
+                            textWriter.Write(queryString);
                         textWriter.Write(this.Headers.ToString());
                         textWriter.Write("\r\n");
                         textWriter.Flush();

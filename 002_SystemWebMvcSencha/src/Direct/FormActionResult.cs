@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
 using System.Web.Mvc;
 using System.Web.Mvc.Sencha.Serialization;
-using System.Web.Mvc.Sencha.Serialization.Json;
+using static System.Web.Mvc.Sencha.Serialization.Json;
 
 namespace System.Web.Mvc.Sencha.Direct
 {

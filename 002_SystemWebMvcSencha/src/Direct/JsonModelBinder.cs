@@ -6,7 +6,7 @@
  */
 using System.Runtime.Serialization;
 using System.Web.Mvc.Sencha.Serialization;
-using System.Web.Mvc.Sencha.Serialization.Json;
+using static System.Web.Mvc.Sencha.Serialization.Json;
 
 namespace System.Web.Mvc.Sencha.Direct {
 

@@ -10,7 +10,7 @@ using System.Dynamic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Web.Mvc.Sencha.Serialization;
-using System.Web.Mvc.Sencha.Serialization.Json;
+using static System.Web.Mvc.Sencha.Serialization.Json;
 
 namespace System.Web.Mvc.Sencha.Direct {
 	/// <summary>

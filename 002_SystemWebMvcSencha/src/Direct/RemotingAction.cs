@@ -3,8 +3,6 @@ namespace System.Web.Mvc.Sencha.Direct
 	using System.Diagnostics.CodeAnalysis;
 	using System.Runtime.Serialization;
 	using System.Web.Mvc.Sencha;
-	using System.Web.Mvc.Sencha.Base;
-	using System.Web.Mvc.Sencha.Serialization.Json;
 
 	/// <summary>
     /// Descriptor of a remote method exposed to the Ext.Direct client.
