@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Web.Mvc;
 using System.Web.Mvc.Sencha.Direct;
+using System.Web.Mvc.Sencha.Models;
 
 namespace Example.Controllers
 {
@@ -70,6 +71,18 @@ namespace Example.Controllers
                 Html = () => Content("<p>sample</p>", "text/html"),
                 Xml = () => Content("<sample/>", "text/xml")
             };
+        }
+
+        public ActionResult Person()
+        {
+            var rules = new Validation("presence", "name");
+            return Json(new Model("Person")
+            {
+                Fields = new[] { new Field("name", Field.TypeString), new Field("age", Field.TypeInt), new Field("born", Field.TypeDate, "Y-m-d") },
+                Associations = new[] { new Association(Association.HasMany) { Name = "pets", AssociatedModel = "Pet", ForeignKey = "ownerId" } },
+                Validations = new[] { rules.presence("name"), rules.length("name", 1, 20), rules.format("name", "[A-Z].*"),
+                    rules.inclusion("age", new[] { "1", "2" }), rules.exclusion("name", new[] { "root" }) }
+            }, JsonRequestBehavior.AllowGet);
         }
 
         [NonAction]

@@ -38,7 +38,7 @@ namespace System.Web.Mvc.Sencha.Models
         /// <summary>
         /// [optional] Represents an Inclusion/Exclusion validator's "list" attribute.
         /// </summary>        
-        [DataMember(Name = "list ")]
+        [DataMember(Name = "list")]
         public string[] List { get; set; }
 
         /// <summary>
