@@ -19,10 +19,14 @@ namespace Sencha.Tests
 
         public string Url { get; private set; }
 
+        /// <summary>The example's folder.</summary>
+        public string Folder { get; private set; }
+
         public ExampleApp()
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "example", "run"))) root = Path.GetDirectoryName(root);
+            Folder = Path.Combine(root, "example");
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -30,7 +34,7 @@ namespace Sencha.Tests
             listener.Stop();
 
             Url = "http://127.0.0.1:" + port;
-            m_process = Process.Start(new ProcessStartInfo("bash", Path.Combine(root, "example", "run") + " " + port) { UseShellExecute = false });
+            m_process = Process.Start(new ProcessStartInfo("bash", Path.Combine(Folder, "run") + " " + port) { UseShellExecute = false });
             for (var deadline = DateTime.Now.AddMinutes(3); ; Thread.Sleep(1000))
             {
                 try

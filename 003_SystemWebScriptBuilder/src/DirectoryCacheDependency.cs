@@ -35,7 +35,7 @@ namespace System.Web.ScriptBuilder
 				throw new ArgumentNullException("directoryPath");
 			}
 
-			string mask = null;
+			string mask = "*.*";
 			PathUtils.SplitPathFromMask(ref directoryPath, ref mask);
 
 			m_includeSubdirectories = includeSubdirectories;

@@ -62,10 +62,10 @@ namespace System.Web.ScriptBuilder
 				}
 			}
 
-			// Returns true for excluded paths. The first exclusion whose folder prefix matches
-			// decides the result, comparing case-insensitively and including subfolders. For
+			// Returns true for excluded paths: any exclusion whose folder prefix and mask match
+			// excludes, comparing the folder case-insensitively and including subfolders. For
 			// example, "C:\lib\*.min.js" excludes "C:\lib\sub\a.min.js" because the name ends with
-			// ".min.js", but it returns false for "C:\lib\b.js" without trying later entries. A
+			// ".min.js", and for "C:\lib\b.js" the later entries are tried. A
 			// mask other than "*", "*.*", or one with a single leading or trailing asterisk
 			// throws.
 			return filePath =>
@@ -90,13 +90,14 @@ namespace System.Web.ScriptBuilder
 						}
 						else if (exclusionMask.StartsWith("*"))
 						{
-							return fileName.EndsWith(exclusionMask.Substring(1));
+							if (fileName.EndsWith(exclusionMask.Substring(1))) return true;
 						}
 						else if(exclusionMask.EndsWith("*"))
 						{
-							return fileName.StartsWith(exclusionMask.Substring(0, exclusionMask.Length-1));
+							if (fileName.StartsWith(exclusionMask.Substring(0, exclusionMask.Length-1))) return true;
 						}
-						throw new Exception(Loc.GetString("Exception_WrongFilenameMask", exclusionMask));
+						else
+							throw new Exception(Loc.GetString("Exception_WrongFilenameMask", exclusionMask));
 					}
 				}
 				return false;

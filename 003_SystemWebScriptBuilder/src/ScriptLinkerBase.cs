@@ -657,6 +657,8 @@ namespace System.Web.ScriptBuilder
 		{
 			if (encoding == null)
 				encoding = Encoding.UTF8;
+			// The same full form as the references that ScriptChunk resolves.
+			path = Path.GetFullPath(path);
 
 			// Skip files that were already added.
 			foreach (ScriptChunk chunk in m_chunks)
@@ -775,9 +777,9 @@ namespace System.Web.ScriptBuilder
 			int i;
 			for (i = 0; i < m_chunks.Count; i++)
 			{
+				m_chunks[i].Order = i;
 				if (!string.IsNullOrEmpty(m_chunks[i].SourcePath))
 				{
-					m_chunks[i].Order = i;
 					realPathToChunk[m_chunks[i].SourcePath] = m_chunks[i];
 				}
 			}

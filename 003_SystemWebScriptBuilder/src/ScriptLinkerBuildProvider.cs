@@ -250,8 +250,8 @@ namespace System.Web.ScriptBuilder {
       private CodeExpression GetSorter(System.Xml.Linq.XElement declaration) {
          if (declaration.Attribute("comparerType") != null) {
             var comparerTypeName = (string)declaration.Attribute("comparerType");
-            return new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(Activator)), 
-               "CreateInstance", new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(Type)), "GetType", new CodePrimitiveExpression(comparerTypeName)));
+            return new CodeCastExpression(typeof(System.Collections.Generic.IComparer<string>), new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(Activator)), 
+               "CreateInstance", new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(Type)), "GetType", new CodePrimitiveExpression(comparerTypeName))));
          }
          return new CodePrimitiveExpression(null);
       }

@@ -1,0 +1,2 @@
+/// <reference path="../lib/util.js"/>
+var greeting = util.greet("main");

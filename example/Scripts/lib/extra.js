@@ -1,0 +1,1 @@
+var extra = { answer: 42 };

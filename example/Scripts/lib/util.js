@@ -1,0 +1,1 @@
+var util = { greet: function (name) { return "hello " + name; } };
