@@ -34,6 +34,8 @@ namespace Sencha.Tests
             listener.Stop();
 
             Url = "http://127.0.0.1:" + port;
+            // the test router's area joins the example while the tests run
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Hooks.dll"), HooksCopy, true);
             m_process = Process.Start(new ProcessStartInfo("bash", Path.Combine(Folder, "run") + " " + port) { UseShellExecute = false });
             for (var deadline = DateTime.Now.AddMinutes(3); ; Thread.Sleep(1000))
             {
@@ -70,10 +72,16 @@ namespace Sencha.Tests
                 return Encoding.UTF8.GetString(client.UploadValues(Url + path, form)).TrimStart('\uFEFF');
         }
 
+        string HooksCopy
+        {
+            get { return Path.Combine(Folder, "bin", "Hooks.dll"); }
+        }
+
         public void Dispose()
         {
             Process.Start("kill", "-TERM " + m_process.Id).WaitForExit();
             m_process.WaitForExit(30000);
+            File.Delete(HooksCopy);
         }
     }
 

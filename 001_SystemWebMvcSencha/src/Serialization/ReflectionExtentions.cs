@@ -14,6 +14,18 @@ namespace System.Web.Mvc.Sencha.Serialization
             return InternalIstantiationOf(competedGenericType, openGenericType, false);
         }
 
+        /// <summary>
+        /// Keeps the stack trace of an exception that is thrown again, where the runtime allows it.
+        /// </summary>
+        public static void TryToPreserveStackTrace(this Exception exception)
+        {
+            var preserve = typeof(Exception).GetMethod("InternalPreserveStackTrace", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            if (preserve != null)
+            {
+                preserve.Invoke(exception, null);
+            }
+        }
+
         private static Type InternalIstantiationOf(Type competedType, Type openGenericType, Boolean shallow) 
         {
             if (competedType == null || openGenericType == null) 

@@ -8,14 +8,14 @@ namespace Lannera.Direct
 	{
 		public void OnResultExecuted(ResultExecutedContext filterContext)
 		{
-			if (filterContext.Result is DirectJsonResult)
-			{
-				(filterContext.Result as DirectJsonResult).EnableCompression = true;
-			}
 		}
 
 		public void OnResultExecuting(ResultExecutingContext filterContext)
 		{
+			if (filterContext.Result is DirectJsonResult)
+			{
+				(filterContext.Result as DirectJsonResult).EnableCompression = true;
+			}
 		}
 	}
 }

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using Lannera.Serialization;
+using System.Web.Mvc.Sencha;
 using System.Web.Mvc;
 using System.ServiceModel;
 using System.ServiceModel.Dispatcher;
@@ -48,17 +48,26 @@ namespace Lannera.Direct {
     public class JsError {
 
         public JsError() {
-            this.Name = Loc.GetErrorString("JsError_GenericName");
-            this.Message = Loc.GetErrorString("JsError_GenericMessage");
-            this.Description = Loc.GetErrorString("JsError_GenericDescription");
+            this.Name = Loc.GetString("JsError_GenericName");
+            this.Message = Loc.GetString("JsError_GenericMessage");
+            this.Description = Loc.GetString("JsError_GenericDescription");
             this.Number = -1;
         }
 
         public JsError(string name, string message) {
-            this.Name = name ?? Loc.GetErrorString("JsError_GenericName");
-            this.Message = message ?? Loc.GetErrorString("JsError_GenericMessage");
-            this.Description = Loc.GetErrorString("JsError_GenericDescription");
+            this.Name = name ?? Loc.GetString("JsError_GenericName");
+            this.Message = message ?? Loc.GetString("JsError_GenericMessage");
+            this.Description = Loc.GetString("JsError_GenericDescription");
             this.Number = -1;
+        }
+
+        public JsError(Exception exc) {
+            if (exc == null)
+                throw new ArgumentNullException("exc");
+            this.Name = exc.GetType().FullName;
+            this.Message = CollectMessages(exc, 0);
+            this.HelpUrl = exc.HelpLink;
+            this.Description = CollectTrace(exc);
         }
 
         [DataMember(Name = "isError", Order = 10)]
@@ -90,7 +99,7 @@ namespace Lannera.Direct {
 
         private string CollectTrace(Exception exc) {
             if (exc.InnerException != null)
-                return CollectTrace(exc.InnerException) + "/r/n" + exc.StackTrace;
+                return CollectTrace(exc.InnerException) + "\r\n" + exc.StackTrace;
             return exc.StackTrace;
         }
 

@@ -1,7 +1,8 @@
 using System;
 using System.Web.Mvc;
 using Lannera.Serialization;
-using Lannera.Serialization.Strategies;
+using System.Web.Mvc.Sencha.Serialization;
+using DirectController = System.Web.Mvc.Sencha.Direct.DirectController;
 
 namespace Lannera.Direct {
     public class JsonModelBinder : IModelBinder {
@@ -33,7 +34,7 @@ namespace Lannera.Direct {
 
                 // Optimizations for string
                 if (type == typeof(String)) {
-                    return new JsonStringReader(jsonString,jsonString.Length).ReadStringLiteral(true);
+                    return IsQuoted(jsonString) ? JsonString.UnquoteAndUnescape(jsonString) : jsonString;
                 }
 
                 //Optimizations for primitive values
@@ -42,7 +43,7 @@ namespace Lannera.Direct {
                 }
 
                 if (type.IsPrimitive && type != typeof(char)) {
-                    return (Object)PrimitiveSerializationStrategy.TryParse(jsonString, type, false, Json.DefaultFormatProvider, Json.DateTimeFormats); 
+                    return JsonSerializer.ConvertToObject(jsonString, type, Json.DefaultFormatProvider);
                 }
 
             } else {
@@ -67,10 +68,10 @@ namespace Lannera.Direct {
                 }
 
                 // Optimizations for primitive values
-                if (PrimitiveSerializationStrategy.IsPrimitive(type)) {
+                if (Type.GetTypeCode(Nullable.GetUnderlyingType(type) ?? type) != TypeCode.Object) {
                     if (quoted)
                         jsonString = JsonString.UnquoteAndUnescape(jsonString); //we KNOW that string is properly escaped and has quotes, even if it is not valid
-                    return PrimitiveSerializationStrategy.TryParse(jsonString, type, false, Json.DefaultFormatProvider, Json.DateTimeFormats);
+                    return JsonSerializer.ConvertToObject(jsonString, type, Json.DefaultFormatProvider);
                 }
 
             }

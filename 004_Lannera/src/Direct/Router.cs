@@ -19,7 +19,10 @@ namespace Lannera.Direct {
 	using System.Web.Profile;
 	using System.Web.Routing;
 	using Lannera.Direct.Exceptions;
-	using Lannera.Serialization;
+	using System.Web.Mvc.Sencha;
+	using System.Web.Mvc.Sencha.Serialization;
+	using DirectController = System.Web.Mvc.Sencha.Direct.DirectController;
+	using NonDirectActionAttribute = System.Web.Mvc.Sencha.Direct.DirectMethodIgnoreAttribute;
 	#endregion
 
 	public abstract class Router : DirectController, IHttpHandler {
@@ -174,7 +177,7 @@ namespace Lannera.Direct {
 			var controller = controllerFactory.CreateController(requestContext, context.Controller);
 
 			if(controller == null || controller is Router) {
-				throw new HttpException(404, Loc.GetErrorString("Error_ControllerIsNotFound", context.Controller));
+				throw new HttpException(404, Loc.GetString("Error_ControllerIsNotFound", context.Controller));
 			}
 			else {
 				var controllerBase = controller as Controller;
@@ -185,6 +188,10 @@ namespace Lannera.Direct {
 					if (controllerBase.ActionInvoker is ControllerActionInvoker) {
 						controllerBase.ActionInvoker = new RouterActionInvoker();
 					}
+
+					// MVC 3 takes the form's keys from the current request, not from the fake one, so the call's arguments are handed on first
+					controllerBase.ValueProvider = new ValueProviderCollection {
+						new NameValueCollectionValueProvider(httpContext.Request.Form, CultureInfo.CurrentCulture), ValueProviderFactories.Factories.GetValueProvider(controllerBase.ControllerContext) };
 				}
 
 				controller.Execute(requestContext);
@@ -211,7 +218,7 @@ namespace Lannera.Direct {
 			var controller = factory.CreateController(requestContext, context.Controller);
 
 			if (controller == null || controller is Router) {
-				throw new HttpException(404, Loc.GetErrorString("Error_ControllerIsNotFound"));
+				throw new HttpException(404, Loc.GetString("Error_ControllerIsNotFound"));
 			}
 
 			if(controller is ControllerBase) {
@@ -288,7 +295,7 @@ namespace Lannera.Direct {
 			var virtualPathData = RouteTable.Routes.GetVirtualPath(this.ControllerContext.RequestContext, routeValues);
 
 			if(virtualPathData == null) {
-				throw new HttpException(404, Loc.GetErrorString("Error_NoRouteMatched"));
+				throw new HttpException(404, Loc.GetString("Error_NoRouteMatched"));
 			}
 
 			var routeData = new RouteData();
@@ -336,7 +343,7 @@ namespace Lannera.Direct {
 				var body = new StreamReader(m_stream, m_encoding).ReadToEnd();
 
 				if(m_isJson) {
-					writer.WriteJson(body);
+					writer.Write(body);
 				}
 				else {
 					writer.Write(JsonToken.StringLiteral, body);
@@ -1653,7 +1660,10 @@ namespace Lannera.Direct {
 		}
 
 		private ErrorActionResult ConvertToErrorActionResult(ActionResult actionResult, Exception exception) {
-			if(!(actionResult is ErrorActionResult)) {
+			if((actionResult is JsonResult) && ((actionResult as JsonResult).Data is JsError)) {
+				return new ErrorActionResult((JsError)(actionResult as JsonResult).Data);
+			}
+			else if(!(actionResult is ErrorActionResult)) {
 				var error = new JsError();
 
 				if(exception is HttpException) {
@@ -1663,9 +1673,6 @@ namespace Lannera.Direct {
 				}
 
 				return new ErrorActionResult(error);
-			}
-			else if((actionResult is JsonResult) && ((actionResult as JsonResult).Data is JsError)) {
-				return new ErrorActionResult((JsError)(actionResult as JsonResult).Data);
 			}
 			else {
 				return (ErrorActionResult)actionResult;

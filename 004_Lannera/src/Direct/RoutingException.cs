@@ -4,6 +4,7 @@
  */
 using System;
 using System.Runtime.Serialization;
+using System.Web.Mvc.Sencha;
 
 namespace Lannera.Direct
 {
@@ -32,7 +33,7 @@ namespace Lannera.Direct
 
 		private static String DefaultMessage()
 		{
-			return Loc.GetErrorString("Exception_DirectRoutingFailed");
+			return Loc.GetString("Exception_DirectRoutingFailed");
 		}
 	}
 }

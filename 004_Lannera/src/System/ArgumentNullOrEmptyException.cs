@@ -3,6 +3,7 @@
 namespace System
 {
 	using System.Runtime.Serialization;
+	using System.Web.Mvc.Sencha;
 
 	/// <summary>Represents a null or empty argument instance exception.</summary>
 	[Serializable]
@@ -50,7 +51,7 @@ namespace System
 			// constructor passes an empty string, so its message carries no parameter name, while
 			// the paramName constructor uses the same value both here and as ParamName.
 			// Constructors that take an explicit message skip this lookup entirely.
-			return Loc.GetErrorString("Exception_ArgumentEmptyOrNull", new object[] { paramName });
+			return Loc.GetString("Exception_ArgumentEmptyOrNull", new object[] { paramName });
 		}
 	}
 }

@@ -3,6 +3,7 @@
 namespace System
 {
 	using System.Runtime.Serialization;
+	using System.Web.Mvc.Sencha;
     using System.Linq;
 
 	/// <summary>Represents an expectation of CLR type failure exception.</summary>
@@ -41,7 +42,7 @@ namespace System
 			// format slots of the Exception_ArgumentTypeMismatch resource. Both types must be
 			// non-null because Name is read on each; a String passed where a Type is expected
 			// supplies "String" and "Type".
-			return Loc.GetErrorString("Exception_ArgumentTypeMismatch", new object[] { actual.Name, expected.Name });
+			return Loc.GetString("Exception_ArgumentTypeMismatch", new object[] { actual.Name, expected.Name });
 		}
 
 		/// <summary>Gets an exception message.</summary>
@@ -57,7 +58,7 @@ namespace System
 			String[] names = Array.ConvertAll(expected, t => t.Name);
 			// The names are joined with a comma and a space, giving "PropertyInfo, FieldInfo",
 			// which fills the second format slot.
-			return Loc.GetErrorString("Exception_ArgumentTypeMismatch", new object[] { actual, String.Join(", ", names) });
+			return Loc.GetString("Exception_ArgumentTypeMismatch", new object[] { actual, String.Join(", ", names) });
 		}
 
 		#endregion

@@ -7,10 +7,9 @@ using System.Runtime.Serialization;
 using System.Net;
 using System.Threading;
 using System.Collections;
-using Lannera.Serialization.Strategies;
+using System.Web.Mvc.Sencha.Serialization;
 using System.Security.Permissions;
 using System.Security;
-using Lannera.Serialization.Reflection;
 
 namespace Lannera.Direct.Client {
     public abstract class RpcConnection {
@@ -250,7 +249,7 @@ namespace Lannera.Direct.Client {
                     System.Threading.Thread.Sleep(InternalTestsReadResponseDelay);
                 }
                 using (var responseSteam = HttpResponse.GetResponseStream()) {
-                    var ser = new Lannera.Serialization.JsonSerializer(typeof(IncomingResponse[]));
+                    var ser = new JsonSerializer(typeof(IncomingResponse[]));
                     byte[] buff = new byte[4096];
                     int len = 0;
                     MemoryStream memStream = new MemoryStream();

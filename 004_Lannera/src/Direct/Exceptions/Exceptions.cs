@@ -6,13 +6,14 @@
  */
 using System;
 using System.Runtime.Serialization;
+using System.Web.Mvc.Sencha;
 
 namespace Lannera.Direct.Exceptions
 {
 	[Serializable]
 	sealed class InvalidRequestParameters : RoutingException
 	{
-		public InvalidRequestParameters() : base(Loc.GetErrorString("Exception_RequestParametersCoundDoesNotMatchParameterNamesCount"))
+		public InvalidRequestParameters() : base(Loc.GetString("Exception_RequestParametersCoundDoesNotMatchParameterNamesCount"))
 		{
 		}
 
@@ -31,7 +32,7 @@ namespace Lannera.Direct.Exceptions
 		/// available to whoever handles this one.
 		/// </summary>
 		public RequestsDeserializationFailed(Exception innerException)
-			: base(Loc.GetErrorString("Exception_DirectRequestDeserializationException"), innerException)
+			: base(Loc.GetString("Exception_DirectRequestDeserializationException"), innerException)
 		{
 		}
 
@@ -46,7 +47,7 @@ namespace Lannera.Direct.Exceptions
 	[Serializable]
 	sealed class UnsupportedRequestTypeException : RoutingException
 	{
-		public UnsupportedRequestTypeException(): base(Loc.GetErrorString("Exception_DirectOnlyRpcSupported"))
+		public UnsupportedRequestTypeException(): base(Loc.GetString("Exception_DirectOnlyRpcSupported"))
 		{
 		}
 

@@ -1,5 +1,5 @@
 using System;
-using Lannera.Serialization;
+using System.Web.Mvc.Sencha;
 using Lannera.Direct;
 using Lannera.Direct.Client;
 using System.Net;
@@ -16,7 +16,7 @@ namespace Lannera.Direct.Exceptions {
         }
 
         internal RemoteInvocationException(JsError jsError)
-            : base(Loc.GetErrorString("Exception_RemoteInvocationException", jsError.Name, jsError.Message, jsError.Description)) {
+            : base(Loc.GetString("Exception_RemoteInvocationException", jsError.Name, jsError.Message, jsError.Description)) {
             this.m_jsError = jsError;
         }
 

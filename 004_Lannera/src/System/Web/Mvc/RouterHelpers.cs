@@ -22,7 +22,7 @@ namespace System.Web.Mvc {
         const string DefaultUrl = "Router/{action}";
         static readonly RouteValueDictionary DefaultRouteDefaults = new RouteValueDictionary { { "controller", "Router" }, { "action", "Index" } };
 
-        internal static readonly Route DefaultRoute;
+        internal static Route DefaultRoute;
 
         public static void RegisterDirectRouter(this RouteCollection routes) {
             RegisterDirectRouter<RouterImpl>(routes);
@@ -33,6 +33,7 @@ namespace System.Web.Mvc {
                 throw new NullReferenceException();
             Route route = new Route(DefaultUrl, DefaultRouteDefaults, null, null, new RouteHandler<RouterT>());
             routes.Add(route);
+            DefaultRoute = route;
         }
 
         public static void RegisterDirectRouter(this AreaRegistrationContext context) {
@@ -48,6 +49,7 @@ namespace System.Web.Mvc {
 
             Route route = new Route(context.AreaName + "/" + DefaultUrl, DefaultRouteDefaults, null, area, new RouteHandler<RouterT>());
             context.Routes.Add(route);
+            DefaultRoute = route;
 
         }
     }
