@@ -32,7 +32,7 @@ namespace Sencha.Tests
                 Call(4, "Nowhere", "Greet", "{}") + "," +
                 Call(5, "Targets", "Secret", "{}") + "]");
 
-            Assert.Contains("{\"type\":\"rpc\",\"tid\":1,\"action\":\"Targets\",\"method\":\"Describe\",\"error\":null,\"result\":[\"Ann\",3,true,\"X\",5]}", answer);
+            Assert.Contains("{\"type\":\"rpc\",\"tid\":1,\"action\":\"Targets\",\"method\":\"Describe\",\"error\":null,\"result\":{\"name\":\"Ann\",\"age\":3,\"admin\":true,\"home\":{\"City\":\"X\",\"Zip\":5}}}", answer);
             // an action that writes no JSON answers with its text
             Assert.Contains("\"tid\":2,\"action\":\"Targets\",\"method\":\"Greet\",\"error\":null,\"result\":\"hello Bo\"}", answer);
             Assert.Contains("\"tid\":3,\"action\":\"Sample\",\"method\":\"Fail\",\"error\":" + Generic + ",\"result\":null}", answer);

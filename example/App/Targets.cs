@@ -16,7 +16,7 @@ namespace Example.Controllers
     {
         public ActionResult Describe(string name, int age, bool admin, Address home)
         {
-            return new DirectJsonResult { Data = new object[] { name, age, admin, home.City, home.Zip } };
+            return new DirectJsonResult { Data = new { name, age, admin, home } };
         }
 
         public string Greet(string name)

@@ -455,8 +455,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
         private object ReadObject(Type objectType)
         {
-            if (m_reader.Token != JsonToken.ObjectBegin) throw new SerializationException(Loc.GetString("Exception_UnexpectedToken", m_reader.Token, JsonToken.ObjectBegin));
-
+            // a type that reads itself may read any value, not only an object
             if (!IgnoreCustomSerialization && typeof(IJsonSerializable).IsAssignableFrom(objectType))
             {
                 var instance = CreateInstance(objectType);
@@ -465,6 +464,8 @@ namespace System.Web.Mvc.Sencha.Serialization
                 m_hierarchy.Pop();
                 return instance;
             }
+
+            if (m_reader.Token != JsonToken.ObjectBegin) throw new SerializationException(Loc.GetString("Exception_UnexpectedToken", m_reader.Token, JsonToken.ObjectBegin));
 
             var type = GetKnownType(objectType);
             var values = new Dictionary<string, object>(Math.Min(20, type.Members.Count * 2));

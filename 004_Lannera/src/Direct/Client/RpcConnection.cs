@@ -227,7 +227,7 @@ namespace Lannera.Direct.Client {
                     Responses = ReadResponses();
                     BindResponses();
                     batch.SetAsCompleted(null, false);
-                } catch (WebException e) {
+                } catch (Exception e) {
                     batch.SetAsCompleted(e, false);
                 }
             }
@@ -386,10 +386,10 @@ namespace Lannera.Direct.Client {
             [DataMember(Name = "tid")]
             public int TransactionId { get; set; }
 
-            [DataMember(Name = "method")]
+            [DataMember(Name = "action")]
             public String Controller { get; set; }
 
-            [DataMember(Name = "action")]
+            [DataMember(Name = "method")]
             public String Action { get; set; }
 
             [DataMember(Name = "error")]
@@ -536,9 +536,10 @@ namespace Lannera.Direct.Client {
             batch.Execute(true);            
 
             AsyncRequestResult async = request.AsyncResult;
-            if (async.Error != null) {
-                ReflectionExtentions.TryToPreserveStackTrace(async.Error);
-                throw async.Error;
+            var error = async.Error ?? batch.Error;
+            if (error != null) {
+                ReflectionExtentions.TryToPreserveStackTrace(error);
+                throw error;
             }
 
             JsonString json = async.Result;
