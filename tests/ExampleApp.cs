@@ -35,6 +35,7 @@ namespace Sencha.Tests
 
             Url = "http://127.0.0.1:" + port;
             // the test router's area joins the example while the tests run
+            Directory.CreateDirectory(Path.GetDirectoryName(HooksCopy));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Hooks.dll"), HooksCopy, true);
             m_process = Process.Start(new ProcessStartInfo("bash", Path.Combine(Folder, "run") + " " + port) { UseShellExecute = false });
             for (var deadline = DateTime.Now.AddMinutes(3); ; Thread.Sleep(1000))
