@@ -1131,7 +1131,7 @@ namespace Lannera.Direct {
 						writer.Write(this.HttpMethod + " " + this.Path);
 						string query = this.Url.Query;
 						if (!String.IsNullOrEmpty(query)) {
-							writer.Write("?" + query);
+							writer.Write(query);
 						}
 						writer.Write(this.Headers.ToString());
 						writer.Write("\r\n");
