@@ -87,6 +87,9 @@ namespace Sencha.Tests
         {
             Assert.Equal("2", m_app.Post("/Sample/Count", "[\"x\",\"y\"]"));
             Assert.Equal("<p>sample</p>", m_app.Get("/Sample/Describe"));
+            // a JSON result that does not allow GET answers a GET with an error
+            var denied = Assert.Throws<WebException>(() => m_app.Get("/Sample/Sum?values=%5B1,2%5D"));
+            Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)denied.Response).StatusCode);
         }
     }
 }

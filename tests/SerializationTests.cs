@@ -41,6 +41,19 @@ namespace Sencha.Tests
     [DataContract]
     public class Zoo { [DataMember(Name = "star")] public Animal Star { get; set; } }
 
+    [DataContract, KnownType("Kinds")]
+    public class Pet
+    {
+        [DataMember(Name = "name")] public string Name { get; set; }
+        static Type[] Kinds() { return new[] { typeof(Cat) }; }
+    }
+
+    [DataContract]
+    public class Cat : Pet { [DataMember(Name = "purrs")] public bool Purrs { get; set; } }
+
+    [DataContract]
+    public class Shelter { [DataMember(Name = "pet")] public Pet Pet { get; set; } }
+
     // Written and read through its own IJsonSerializable members, as {"at":"x|y"}.
     public class Point : IJsonSerializable
     {
@@ -86,6 +99,7 @@ namespace Sencha.Tests
             var stream = new MemoryStream();
             Json.Serialize(new[] { 1, 2 }, stream);
             Assert.Equal("[1,2]", Encoding.UTF8.GetString(stream.ToArray()).TrimStart('\uFEFF'));
+            Assert.Equal("[1,2]", new StreamReader(Json.SerializeToStream(new[] { 1, 2 })).ReadToEnd());
         }
 
         [Fact]
@@ -97,6 +111,32 @@ namespace Sencha.Tests
 
             var zoo = (Zoo)new JsonSerializer(typeof(Zoo), new[] { typeof(Dog) }).ReadObject(output.ToString());
             Assert.True(((Dog)zoo.Star).Barks);
+        }
+
+        [Fact]
+        public void KnownTypeMethodOfTheContractNamesItsHeirs()
+        {
+            var home = (Shelter)new JsonSerializer(typeof(Shelter)).ReadObject("{\"pet\":{\"purrs\":true,\"name\":\"Tom\"}}");
+            Assert.True(((Cat)home.Pet).Purrs);
+        }
+
+        [Fact]
+        public void StringsAndMembersReadEveryEscapeAndForm()
+        {
+            Assert.Equal("A/b", Json.DeserializeFromString(typeof(string), "\"\\101\\/b\""));
+            var address = (Address)Json.DeserializeFromString(typeof(Address), "{city:X,open:true}");
+            Assert.Equal("X", address.City);
+            Assert.True(address.Open);
+        }
+
+        [Fact]
+        public void DatesReadBackInTheFormatTheyWereWrittenIn()
+        {
+            var serializer = new JsonSerializer(typeof(DateTime)) { DataTimeFormat = "dd.MM.yyyy" };
+            var output = new StringBuilder();
+            serializer.WriteObject(output, new DateTime(2020, 1, 2));
+            Assert.Equal("\"02.01.2020\"", output.ToString());
+            Assert.Equal(new DateTime(2020, 1, 2), serializer.ReadObject(output.ToString()));
         }
 
         [Fact]
@@ -167,6 +207,10 @@ namespace Sencha.Tests
             var wcf = JsonSerializerFactory.ServiceModel().CreateSerializer(typeof(Person));
             Assert.IsType<System.Runtime.Serialization.Json.DataContractJsonSerializer>(wcf);
             Assert.Equal("A", ((Person)wcf.ReadObject("{\"name\":\"A\"}")).Name);
+            var many = new List<string>(new string[2000]);
+            var written = new MemoryStream();
+            JsonSerializerFactory.ServiceModel().CreateSerializer(typeof(List<string>)).WriteObject(written, many);
+            Assert.True(written.Length > 2000);
 
             var strict = new JsonSerializer(typeof(Person));
             SerializerProfiles.Strict.ApplyTo(strict);

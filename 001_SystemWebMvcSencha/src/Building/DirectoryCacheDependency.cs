@@ -46,7 +46,7 @@ namespace System.Web.Mvc.Sencha.Building
 			}
 
 			// PathUtils verify the input
-			string searchMask = null;
+			string searchMask = "*.*";
 			PathUtils.SplitPathFromMask(ref directoryPath, ref searchMask);
 			this.m_includeSubdirectories = includeSubdirectories;
 			this.m_fileFilter = fileFilter;
@@ -93,6 +93,7 @@ namespace System.Web.Mvc.Sencha.Building
 			};
 			m_DirWatcher.IncludeSubdirectories = m_includeSubdirectories;
 			m_DirWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+			m_DirWatcher.EnableRaisingEvents = true;
 		}
 
 		private string m_uniqueId;

@@ -139,7 +139,9 @@ namespace System.Web.Mvc.Sencha.Direct
         public ActionResult Api()
         {
             RemotingApi result = null;
-            if (!s_GeneratedApis.TryGetValue(this.GetType(), out result))
+            bool cached;
+            lock (s_GeneratedApis) cached = s_GeneratedApis.TryGetValue(this.GetType(), out result);
+            if (!cached)
             {
                 UrlHelper helper = new UrlHelper(ControllerContext.RequestContext);
                 String name = this.GetType().Name;
@@ -208,7 +210,7 @@ namespace System.Web.Mvc.Sencha.Direct
 
                 actions.Add(name, actionList.ToArray());
                 result.Actions = actions;
-                s_GeneratedApis[this.GetType()] = result;
+                lock (s_GeneratedApis) s_GeneratedApis[this.GetType()] = result;
             }
             return Json(result);
         }
@@ -368,6 +370,10 @@ namespace System.Web.Mvc.Sencha.Direct
                 if (context == null)
                 {
                     throw new ArgumentNullException("context");
+                }
+                if (JsonRequestBehavior == JsonRequestBehavior.DenyGet && String.Equals(context.HttpContext.Request.HttpMethod, "GET", StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidOperationException("A GET request is not allowed for this JSON result; set JsonRequestBehavior to AllowGet to allow it.");
                 }
 
                 HttpResponseBase response = context.HttpContext.Response;

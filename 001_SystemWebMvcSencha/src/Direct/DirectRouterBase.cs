@@ -68,7 +68,7 @@ namespace System.Web.Mvc.Sencha.Direct
 			var fakeResponse = new DirectResponse(fakeRequest, resultValue);
 			var response = Json.SerializeToString(fakeResponse);
 			response = string.Format("<html><body><textarea>{0}</textarea></body></html>", HttpUtility.HtmlEncode(response));
-			return this.Content(response, "application/json");
+			return this.Content(response, "text/html");
 		}
 
 
@@ -214,6 +214,7 @@ namespace System.Web.Mvc.Sencha.Direct
 				battery.ControllerContext = batteryContext;
 			}
 			controller.Execute(requestContext);
+			fakeContext.Response.Flush();
 			if (fakeContext.Response.StatusCode != 200)
 			{
 				throw new HttpException(fakeContext.Response.StatusCode, fakeContext.Response.StatusDescription);
@@ -606,7 +607,7 @@ namespace System.Web.Mvc.Sencha.Direct
 						size -= (long)num;
 						if (size < 0L)
 						{
-							num -= (int)size;
+							num += (int)size;
 						}
 						output.Write(buffer, 0, num);
 						if (size <= 0L)

@@ -34,14 +34,14 @@ namespace System.Web.Mvc.Sencha.Serialization
         public override XmlObjectSerializer CreateSerializer(Type serializableType)
         {
             return new DataContractJsonSerializer(serializableType,
-                                                null, 1024, false, null, false);
+                                                null, Int32.MaxValue, false, null, false);
         }
 
         public override XmlObjectSerializer CreateSerializer(
               Type serializableType, Type[] knownTypes)
         {
             return new DataContractJsonSerializer(serializableType,
-                                                knownTypes, 1024, false, null, false);
+                                                knownTypes, Int32.MaxValue, false, null, false);
         }
 
         #endregion

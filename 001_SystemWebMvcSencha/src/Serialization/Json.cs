@@ -146,6 +146,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
             MemoryStream itemStream = new MemoryStream(100 * 1024);
             Serialize(objectToSerialize, objectType, itemStream);
+            itemStream.Position = 0;
             return itemStream;
         }
 

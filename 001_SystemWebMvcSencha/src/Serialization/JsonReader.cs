@@ -237,6 +237,8 @@ namespace System.Web.Mvc.Sencha.Serialization
                         sb.Append('\b');
                     else if (Symbol() == 'v')
                         sb.Append('\v');
+                    else if (Symbol() == '/')
+                        sb.Append('/');
                     else if (Symbol() == 'u')
                     {
                         // unicode escape sequence
@@ -266,13 +268,12 @@ namespace System.Web.Mvc.Sencha.Serialization
                     else if (Char.IsDigit(Symbol()))
                     {
                         // octal escape sequence
-                        Advance();
                         d[0] = Symbol();
                         Advance();
                         d[1] = Symbol();
                         Advance();
                         d[2] = Symbol();
-                        short charCode = Int16.Parse(new string(d, 0, 3), NumberStyles.Integer);
+                        short charCode = Convert.ToInt16(new string(d, 0, 3), 8);
                         sb.Append((char)charCode);
                     }
                     else
@@ -303,8 +304,8 @@ namespace System.Web.Mvc.Sencha.Serialization
             m_curToken = JsonToken.StringLiteral;
             // A ':' after optional whitespace following the cursor marks the literal as a member
             // name. For "a": 1 the cursor is on the closing quote, and the next non-space
-            // character is ':'.
-            if (LookNoWs(':'))
+            // character is ':'; an unquoted a:1 ends with the cursor on the ':' itself.
+            if ((!isQuoted && Symbol() == ':') || LookNoWs(':'))
             {
                 m_curToken = JsonToken.Member;
                 return;

@@ -430,7 +430,7 @@ namespace System.Web.Mvc.Sencha.Serialization
             {
                 if (valueType == typeof(DateTime))
                 {
-                    return DateTime.ParseExact(m_reader.Value as String, "yyyy-MM-ddTHH:mm:ss.fffZ", NumberFormat);
+                    return DateTime.ParseExact(m_reader.Value as String, DataTimeFormat, NumberFormat);
                 }
                 if (valueType == typeof(Stream))
                 {

@@ -25,7 +25,7 @@ namespace System.Web.Mvc.Sencha.Building
             if( directoryPath == null )
                 throw new ArgumentNullException("directoryPath");            
 
-            string mask = null;
+            string mask = "*.*";
             PathUtils.SplitPathFromMask( ref directoryPath, ref mask );
 
             m_includeSubdirectories = includeSubdirectories;

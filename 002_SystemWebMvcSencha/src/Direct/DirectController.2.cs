@@ -390,6 +390,11 @@ namespace System.Web.Mvc.Sencha.Direct
                     throw new ArgumentNullException("context");
                 }
 
+                if (this.JsonRequestBehavior == JsonRequestBehavior.DenyGet && string.Equals(context.HttpContext.Request.HttpMethod, "GET", StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidOperationException("A GET request is not allowed for this JSON result; set JsonRequestBehavior to AllowGet to allow it.");
+                }
+
                 HttpResponseBase response = context.HttpContext.Response;
 
                 string callback = string.Empty;

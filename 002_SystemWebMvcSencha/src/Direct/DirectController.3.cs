@@ -86,15 +86,16 @@ namespace System.Web.Mvc.Sencha.Direct {
         });
 
         /// <summary>
-        /// In ideal this implementation should be thread safe, but in this case
-        /// it's just a performance optimization.
+        /// A performance optimization; reads and writes take a lock on it.
         /// </summary>
         static Dictionary<Type, RemotingApi> s_GeneratedApis = new Dictionary<Type, RemotingApi>(10);
 
         [DirectMethodIgnore]
         public ActionResult Api() {
             RemotingApi api = null;
-            if (!s_GeneratedApis.TryGetValue(this.GetType(), out api)) {
+            bool cached;
+            lock (s_GeneratedApis) cached = s_GeneratedApis.TryGetValue(this.GetType(), out api);
+            if (!cached) {
                 UrlHelper h = new UrlHelper(this.ControllerContext.RequestContext);
 
                 string name = this.GetType().Name;
@@ -151,7 +152,7 @@ namespace System.Web.Mvc.Sencha.Direct {
                 map.Add(name, actions.ToArray());
                 api2.Actions = map;
 
-                s_GeneratedApis[this.GetType()] = api2;
+                lock (s_GeneratedApis) s_GeneratedApis[this.GetType()] = api2;
                 api = api2;
             }
 

@@ -66,7 +66,7 @@ namespace System.Web.Mvc.Sencha.Direct
             sb.Insert(0, "<html><body><textarea>");
             sb.Append("</textarea></body></html>");
 
-            return Content(sb.ToString(), "application/json");
+            return Content(sb.ToString(), "text/html");
         }
 
         private ActionResult RouteJsonRequest()

@@ -125,6 +125,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 			MemoryStream outputStream = new MemoryStream(100 * 1024); // 100KB is initial stream capacity
 
 			Serialize(objectToSerialize, objectType, outputStream);
+			outputStream.Position = 0;
 
 			return outputStream;
 		}

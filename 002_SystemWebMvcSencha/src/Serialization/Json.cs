@@ -172,6 +172,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
             var stream = new MemoryStream(100 * 1024);
             Serialize(objectToSerialize, objectType, stream);
+            stream.Position = 0;
 
             return stream;
         }

@@ -200,6 +200,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                     else if (Symbol() == 't') s.Append('\t');
                     else if (Symbol() == 'b') s.Append('\b');
                     else if (Symbol() == 'v') s.Append('\v');
+                    else if (Symbol() == '/') s.Append('/');
                     else
                     {
                         short unicode;
@@ -222,11 +223,11 @@ namespace System.Web.Mvc.Sencha.Serialization
                         }
                         else if (char.IsDigit(Symbol()))
                         {
-                            Advance(); uc[0] = Symbol();
+                            uc[0] = Symbol();
                             Advance(); uc[1] = Symbol();
                             Advance(); uc[2] = Symbol();
 
-                            unicode = short.Parse(new string(uc, 0, 3), NumberStyles.Integer);
+                            unicode = Convert.ToInt16(new string(uc, 0, 3), 8);
                             s.Append((char)unicode);
                         }
                         else throw new SyntaxException(Loc.GetString("Exception_UnknownEscapeSequence"));
@@ -243,7 +244,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
             m_curValue = s.ToString();
             m_curToken = JsonToken.StringLiteral;
-            if (LookNoWs(':')) m_curToken = JsonToken.Member;
+            if ((!quoted && Symbol() == ':') || LookNoWs(':')) m_curToken = JsonToken.Member;
             else if (!quoted)
             {
                 bool number = true;

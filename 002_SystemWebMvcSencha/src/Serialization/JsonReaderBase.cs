@@ -140,6 +140,8 @@ namespace System.Web.Mvc.Sencha.Serialization
                         readStr.Append( '\b' );
                     else if ( Symbol() == 'v' )
                         readStr.Append( '\v' );
+                    else if ( Symbol() == '/' )
+                        readStr.Append( '/' );
                     else if( Symbol() == 'u') {
                         Advance();
                         hex[0] = Symbol();
@@ -165,14 +167,13 @@ namespace System.Web.Mvc.Sencha.Serialization
                     }
                     else
                     if ( Char.IsDigit( Symbol() ) ) {
-                        Advance();
                         hex[0] = Symbol();
                         Advance();
                         hex[1] = Symbol();
                         Advance();
                         hex[2] = Symbol();
 
-                        short int16Value = Int16.Parse(new string(hex, 0, 3), System.Globalization.NumberStyles.Integer);
+                        short int16Value = Convert.ToInt16(new string(hex, 0, 3), 8);
                         readStr.Append( (Char) int16Value );
                     }
                     else
@@ -193,7 +194,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
             m_curToken = JsonToken.StringLiteral;
 
-            if ( LookNoWs( ':' ) ) {
+            if ( (!isLiteral && Symbol() == ':') || LookNoWs( ':' ) ) {
                 m_curToken = JsonToken.Member;
                 return;
             }

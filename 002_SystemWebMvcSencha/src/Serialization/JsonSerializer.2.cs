@@ -497,7 +497,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 			if (m_reader.Value is string)
 			{
 				if (valueType == typeof(DateTime))
-					return DateTime.ParseExact(m_reader.Value as string, "yyyy-MM-ddTHH:mm:ss.fffZ", NumberFormat); 
+					return DateTime.ParseExact(m_reader.Value as string, DataTimeFormat, NumberFormat); 
 				else if (valueType == typeof(Stream))
 					return new MemoryStream(Convert.FromBase64String(Convert.ToString(m_reader.Value, NumberFormat)));
 				else if (valueType == typeof(Uri))

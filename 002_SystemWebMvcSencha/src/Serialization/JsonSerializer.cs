@@ -475,7 +475,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                 {
                     return DateTime.ParseExact(
                             m_reader.Value as string,
-                            "yyyy-MM-ddTHH:mm:ss.fffZ",
+                            DataTimeFormat,
                             NumberFormat
                             );
                 }

@@ -46,12 +46,12 @@ namespace System.Web.Mvc.Sencha.Serialization
     {
         public override XmlObjectSerializer CreateSerializer(Type serializableType)
         {
-            return new DataContractJsonSerializer(serializableType, null, 0x400, false, null, false);
+            return new DataContractJsonSerializer(serializableType, null, Int32.MaxValue, false, null, false);
         }
 
         public override XmlObjectSerializer CreateSerializer(Type serializableType, Type[] knownTypes)
         {
-            return new DataContractJsonSerializer(serializableType, knownTypes, 0x400, false, null, false);
+            return new DataContractJsonSerializer(serializableType, knownTypes, Int32.MaxValue, false, null, false);
         }
     }
 

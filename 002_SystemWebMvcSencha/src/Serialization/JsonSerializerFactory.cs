@@ -86,7 +86,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 		/// <returns></returns>
 		public override XmlObjectSerializer CreateSerializer(Type serializableType)
 		{
-			return new DataContractJsonSerializer(serializableType, null, 1024, false, null, false);
+			return new DataContractJsonSerializer(serializableType, null, Int32.MaxValue, false, null, false);
 		}
 
 		/// <summary>
@@ -97,7 +97,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 		/// <returns></returns>
 		public override XmlObjectSerializer CreateSerializer(Type serializableType, Type[] knownTypes)
 		{
-			return new DataContractJsonSerializer(serializableType, knownTypes, 1024, false, null, false);
+			return new DataContractJsonSerializer(serializableType, knownTypes, Int32.MaxValue, false, null, false);
 		}
 	}
 }

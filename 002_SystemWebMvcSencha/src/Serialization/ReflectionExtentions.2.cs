@@ -27,7 +27,7 @@ namespace System.Web.Mvc.Sencha.Serialization
             // The second argument must be an open definition like List<>, not List<int>, or
             // nothing matches.
             if (!openGenericType.IsGenericType || !openGenericType.IsGenericTypeDefinition) return null;
-            if (openGenericType.IsInterface != competedType.IsInterface) return null;
+            if (competedType.IsInterface && !openGenericType.IsInterface) return null;
 
             if (competedType.IsGenericType && !competedType.IsGenericTypeDefinition && 
                 competedType.GetGenericTypeDefinition() == openGenericType)

@@ -24,7 +24,7 @@ namespace System.Web.Mvc.Sencha.Serialization
             if (!openGenericType.IsGenericType || !openGenericType.IsGenericTypeDefinition)
                 return null;
 
-            if (openGenericType.IsInterface != competedType.IsInterface)
+            if (competedType.IsInterface && !openGenericType.IsInterface)
                 return null;
 
             if (competedType.IsGenericType && !competedType.IsGenericTypeDefinition && competedType.GetGenericTypeDefinition() == openGenericType)

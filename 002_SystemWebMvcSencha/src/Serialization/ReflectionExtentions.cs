@@ -32,9 +32,9 @@ namespace System.Web.Mvc.Sencha.Serialization {
                 return null;
             }
 
-            // A pair where exactly one of the two types is an interface returns null at this
-            // point.
-            if(openGenericType.IsInterface != competedType.IsInterface) {
+            // An interface is never an instantiation of an open class; a class may implement an
+            // open interface, which the search below finds.
+            if(competedType.IsInterface && !openGenericType.IsInterface) {
                 return null;
             }
 

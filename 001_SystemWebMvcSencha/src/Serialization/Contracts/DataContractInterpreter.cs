@@ -62,14 +62,14 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
                 return false;
             }
 
-            MethodInfo method = metadataMember.GetType().GetMethod(ka.MethodName);
+            MethodInfo method = ((Type)metadataMember).GetMethod(ka.MethodName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 
             if (method == null)
             {
                 return false;
             }
 
-            references = method.Invoke(metadataMember, null) as Type[];
+            references = method.Invoke(null, null) as Type[];
             return (references != null); 
             #endregion
         }

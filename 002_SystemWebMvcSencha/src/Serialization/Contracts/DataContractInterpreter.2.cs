@@ -51,12 +51,12 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts {
 			if (String.IsNullOrEmpty(knownTypeAttrubute.MethodName) || metadataMember == null)
 				return false;
 
-			MethodInfo knownTypeMethod = metadataMember.GetType().GetMethod(knownTypeAttrubute.MethodName);
+			MethodInfo knownTypeMethod = ((Type)metadataMember).GetMethod(knownTypeAttrubute.MethodName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			if (knownTypeMethod == null)
 				// method is marked as "knwon type", but does not exist
 				return false;
 
-			references = knownTypeMethod.Invoke(metadataMember, null) as Type[];
+			references = knownTypeMethod.Invoke(null, null) as Type[];
 			return (references != null);
 		}
 	}

@@ -47,10 +47,10 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
 			{
 				if (string.IsNullOrEmpty(typeReffrence.MethodName) || (metadataMember == null))
 					return false;
-				var method = metadataMember.GetType().GetMethod(typeReffrence.MethodName);
+				var method = ((SysType)metadataMember).GetMethod(typeReffrence.MethodName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 				if (method == null)
 					return false;
-				references = method.Invoke(metadataMember, null) as SysType[];
+				references = method.Invoke(null, null) as SysType[];
 				return references != null;
 			}
 		}
