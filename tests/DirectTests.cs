@@ -93,3 +93,35 @@ namespace Sencha.Tests
         }
     }
 }
+
+namespace Sencha.Tests
+{
+    [System.Runtime.Serialization.DataContract]
+    public class Office : Address { [System.Runtime.Serialization.DataMember(Name = "floor")] public int Floor { get; set; } }
+
+    [System.Runtime.Serialization.DataContract]
+    public class Flat : Address { [System.Runtime.Serialization.DataMember(Name = "door")] public int Door { get; set; } }
+
+    public class OfficesController : System.Web.Mvc.Sencha.Direct.DirectController
+    {
+        protected override System.Type[] GetKnownTypesForSerializer() { return new[] { typeof(Office) }; }
+        public System.Runtime.Serialization.XmlObjectSerializer Serializer() { return CreateSerializer(typeof(Person)); }
+    }
+
+    public class FlatsController : System.Web.Mvc.Sencha.Direct.DirectController
+    {
+        protected override System.Type[] GetKnownTypesForSerializer() { return new[] { typeof(Flat) }; }
+        public System.Runtime.Serialization.XmlObjectSerializer Serializer() { return CreateSerializer(typeof(Person)); }
+    }
+
+    public class KnownTypesTests
+    {
+        [Fact]
+        public void EachControllerSerializesWithItsOwnKnownTypes()
+        {
+            new OfficesController().Serializer();
+            var person = (Person)new FlatsController().Serializer().ReadObject(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("{\"home\":{\"door\":3}}")));
+            Assert.Equal(3, ((Flat)person.Home).Door);
+        }
+    }
+}

@@ -95,6 +95,7 @@ namespace Sencha.Tests
             Assert.Equal("{\"Big\":1,\"When\":\"2020-01-02T00:00:00.000Z\",\"Color\":\"Red\"}",
                 Json.SerializeToString(new Plain { Big = 1, When = new DateTime(2020, 1, 2) }));
             Assert.Equal("{\"a\":1,\"b\":2}", Json.SerializeToString(new Dictionary<string, int> { { "a", 1 }, { "b", 2 } }));
+            Assert.Equal("[1,\"a\"]", Json.SerializeToString(new System.Collections.ArrayList { 1, "a" }));
 
             var stream = new MemoryStream();
             Json.Serialize(new[] { 1, 2 }, stream);

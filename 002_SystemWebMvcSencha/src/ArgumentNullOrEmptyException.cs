@@ -18,11 +18,11 @@ namespace System.Web.Mvc.Sencha
 		{ }
 
 		public ArgumentNullOrEmptyException(string paramName, string message)
-			: base(paramName, message)
+			: base(message, paramName)
 		{}
 
 		public ArgumentNullOrEmptyException(string paramName, string message, Exception innerException)
-			: base(paramName, message, innerException)
+			: base(message, paramName, innerException)
 		{}
 
 		private static string DefaultMessage(string paramName)

@@ -237,18 +237,27 @@ namespace System.Web.ScriptBuilder
 
 		private void WriteCodeToOutput(HttpResponse resp)
 		{
-			if (m_mergedCode == null)
-				WriteAllToBuffer();
+			string code;
+			// The buffer and the chunks are shared by the requests of this reusable handler.
+			lock (m_syncLock)
+			{
+				if (m_mergedCode == null)
+					WriteAllToBuffer();
 
-			resp.Output.Write(m_mergedCode);
+				code = m_mergedCode.ToString();
+			}
+			resp.Output.Write(code);
 		}
 
 		private int MeasureCodeForOutput(HttpResponse resp)
 		{
-			if (m_mergedCode == null)
-				WriteAllToBuffer();
+			lock (m_syncLock)
+			{
+				if (m_mergedCode == null)
+					WriteAllToBuffer();
 
-			return m_mergedCode.Length; // Note: this calculation relies on the fact that only single-byte chars are used.
+				return m_mergedCode.Length; // Note: this calculation relies on the fact that only single-byte chars are used.
+			}
 		}
 
 		#endregion

@@ -203,7 +203,7 @@ namespace System.Web.Mvc.Sencha.Direct
                     action.ParameterCount = pars.Length;
                     action.ParameterNames = Array.ConvertAll(pars, pd => pd.Name);
                     action.ParameterTypes = Array.ConvertAll(pars, pd => pd.ParameterType.AssemblyQualifiedName);
-                    action.IsFormAction = pars.Any(pd => pd.ParameterType == typeof(HttpPostedFileBase)) || method.IsDefined(typeof(DirectMethodIgnoreAttribute), true);
+                    action.IsFormAction = pars.Any(pd => pd.ParameterType == typeof(HttpPostedFileBase)) || method.IsDefined(typeof(DirectFormMethodAttribute), true);
 
                     actionList.Add(action);
                 }

@@ -247,7 +247,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
         private void WriteArray(object value)
         {
-            var elementType = GetElementType(value.GetType());
+            var elementType = GetElementType(value.GetType()) ?? typeof(object);
 
             m_hierarchy.Push(value);
 

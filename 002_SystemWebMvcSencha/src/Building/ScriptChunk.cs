@@ -27,7 +27,7 @@ namespace System.Web.Mvc.Sencha.Building
 			Dependencies = EmptyDependencies;
 			UnresolvedDependencies = EmptyDependencies;
 
-			ExtractDependencies(code);
+			ExtractDependencies(Code);
 
 			if (Dependencies.Length == 0)
 				DependencyDepth = 0;

@@ -105,7 +105,7 @@ namespace System.Web.Mvc.Sencha.Building
 
         private void SetCacheHeaders(HttpResponse resp)
         {
-            if (!CachingEnabled)
+            if (CachingEnabled)
             {
                 char[] semiColon = new char[] { ';' };
                 HttpCachePolicy cachePolicy = resp.Cache;
@@ -160,7 +160,7 @@ namespace System.Web.Mvc.Sencha.Building
                 {
                     if (duration > 0)
                     {
-                        cachePolicy.SetExpires(this.Context.Timestamp.AddSeconds(duration));
+                        cachePolicy.SetExpires(HttpContext.Current.Timestamp.AddSeconds(duration));
                         cachePolicy.SetMaxAge(new TimeSpan(0, 0, duration));
                         cachePolicy.SetValidUntilExpires(true);
                     }
@@ -203,8 +203,12 @@ namespace System.Web.Mvc.Sencha.Building
 
         private void WriteCodeToOutput(HttpResponse resp)
         {
-            WriteAllToBuffer();
-            var code = m_mergedCode.ToString();
+            string code;
+            lock (m_syncLock)
+            {
+                WriteAllToBuffer();
+                code = m_mergedCode.ToString();
+            }
             code = OnPostProcessing(code);
             resp.Output.Write(code);
         }
@@ -425,7 +429,8 @@ namespace System.Web.Mvc.Sencha.Building
             }
             catch (Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 if (!SkipCompressionErrors)
                     throw;
             }
@@ -545,10 +550,10 @@ namespace System.Web.Mvc.Sencha.Building
 
             for (int i = 0; i < m_chunks.Count; i++)
             {
+                m_chunks[i].Order = i;
                 if (String.IsNullOrEmpty(m_chunks[i].SourcePath))
                     continue;
 
-                m_chunks[i].Order = i;
                 pathsToChunks[m_chunks[i].SourcePath] = m_chunks[i];
             }
 

@@ -156,7 +156,7 @@ namespace System.Web.Mvc.Sencha.Building
                 {
                     if (duration > 0)
                     {
-                        cchInstance.SetExpires(Context.Timestamp.AddSeconds(duration));
+                        cchInstance.SetExpires(HttpContext.Current.Timestamp.AddSeconds(duration));
                         cchInstance.SetMaxAge(new TimeSpan(0, 0, duration));
                         cchInstance.SetValidUntilExpires(true);
                     }
@@ -198,8 +198,12 @@ namespace System.Web.Mvc.Sencha.Building
 
         private void WriteCodeToOutput(HttpResponse resp)
         {
-            WriteAllToBuffer();
-            string code = m_mergedCode.ToString();
+            string code;
+            lock (m_syncLock)
+            {
+                WriteAllToBuffer();
+                code = m_mergedCode.ToString();
+            }
             code = OnPostProcessing(code);
             resp.Output.Write(code);
         }
@@ -718,9 +722,9 @@ namespace System.Web.Mvc.Sencha.Building
 
             for (int i = 0; i < m_chunks.Count; i++)
             {
+                m_chunks[i].Order = i;
                 if (!String.IsNullOrEmpty(m_chunks[i].SourcePath))
                 {
-                    m_chunks[i].Order = i;
                     dirToChunks[m_chunks[i].SourcePath] = m_chunks[i];
                 }
             }

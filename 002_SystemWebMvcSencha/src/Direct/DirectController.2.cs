@@ -343,9 +343,11 @@ namespace System.Web.Mvc.Sencha.Direct
         protected internal virtual XmlObjectSerializer CreateSerializer(Type forType)
         {
             Type objType = forType;
+            // Each controller has its own known types, so its contracts are cached apart.
+            Tuple<Type, Type> cacheKey = Tuple.Create(objType, this.GetType());
             DataContract contract = null;
 
-            contract = DataContract.RetrieveFromCache(objType);
+            contract = DataContract.RetrieveFromCache(cacheKey);
             if (contract == null)
             {
                 Type[] knownTypes = this.GetKnownTypesForSerializer();
@@ -357,7 +359,7 @@ namespace System.Web.Mvc.Sencha.Direct
                 contract.AddKnownTypes(defaultKnownTypes);
                 contract.AddKnownTypes(knownTypes);
 
-                DataContract.Cache(objType, contract);
+                DataContract.Cache(cacheKey, contract);
             }
 
             JsonSerializer result = new JsonSerializer(contract);

@@ -146,7 +146,7 @@ namespace System.Web.Mvc.Sencha.Direct {
                     act.ParameterCount = pars.Length;
                     act.ParameterNames = Array.ConvertAll(pars, (pd) => pd.Name);
                     act.ParameterTypes = Array.ConvertAll(pars, (pd) => pd.ParameterType.AssemblyQualifiedName);
-                    act.IsFormAction = pars.Any((pd) => pd.ParameterType == typeof(System.Web.HttpPostedFileBase)) || method.IsDefined(typeof(DirectMethodIgnoreAttribute));
+                    act.IsFormAction = pars.Any((pd) => pd.ParameterType == typeof(System.Web.HttpPostedFileBase)) || method.IsDefined(typeof(DirectFormMethodAttribute));
                     actions.Add(act);
                 }
                 map.Add(name, actions.ToArray());

@@ -347,9 +347,10 @@ namespace System.Web.Mvc.Sencha.Direct
         protected internal virtual XmlObjectSerializer CreateSerializer(Type forType)
         {
             Type type = forType;
+            Tuple<Type, Type> cacheKey = Tuple.Create(type, this.GetType());
             DataContract dataContract;
 
-            dataContract = DataContract.RetrieveFromCache(type);
+            dataContract = DataContract.RetrieveFromCache(cacheKey);
             if (dataContract == null)
             {
                 Type[] knownTypes = GetKnownTypesForSerializer();
@@ -361,7 +362,7 @@ namespace System.Web.Mvc.Sencha.Direct
                 dataContract.AddKnownTypes(defaultKnownTypes);
                 dataContract.AddKnownTypes(knownTypes);
 
-                DataContract.Cache(type, dataContract);
+                DataContract.Cache(cacheKey, dataContract);
             }
 
             JsonSerializer serializer = new JsonSerializer(dataContract);

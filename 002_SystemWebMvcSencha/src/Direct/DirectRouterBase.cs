@@ -24,7 +24,7 @@ namespace System.Web.Mvc.Sencha.Direct
                 {
                     return RouteFormRequest();
                 }
-                return (JsonResult)RouteJsonRequest();
+                return RouteJsonRequest();
             }
             catch (ThreadAbortException)
             {
@@ -254,7 +254,7 @@ namespace System.Web.Mvc.Sencha.Direct
         private JsonResult RaiseRequestException(Exception exception)
         {
             ExceptionContext context = new ExceptionContext(ControllerContext, exception);
-            OnRoutingException(context);
+            OnRequestException(context);
 
             if (!(context.Result is JsonResult))
             {

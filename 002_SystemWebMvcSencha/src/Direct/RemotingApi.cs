@@ -103,7 +103,7 @@ namespace System.Web.Mvc.Sencha.Direct
                 remotingAction.ParameterCount = methodParameters.Length;
                 remotingAction.ParameterNames = Array.ConvertAll(methodParameters, pd => pd.Name);
                 remotingAction.IsFormAction = methodParameters.Any(pd => pd.ParameterType == typeof(HttpPostedFileBase))
-                                                || Attribute.IsDefined(actionMethod, typeof(DirectMethodIgnoreAttribute));
+                                                || Attribute.IsDefined(actionMethod, typeof(DirectFormMethodAttribute));
                 remotingActions.Add(remotingAction);
             }
 

@@ -43,7 +43,7 @@ namespace System.Web.Mvc.Sencha.Models
         /// <summary>
         /// Holds the values for the inclusion and exclusion rules.
         /// </summary>
-        [DataMember(Name = "list ")]
+        [DataMember(Name = "list")]
         public string[] List { get; set; }
         /// <summary>
         /// Regular expression text for the format rule.

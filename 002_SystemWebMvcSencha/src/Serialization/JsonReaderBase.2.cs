@@ -125,7 +125,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                         {
                             m_curToken = JsonToken.Boolean;
                             m_curValue = true;
-                            Skip(3);
+                            Skip(4);
                         }
                         else ReadString();
                     }
@@ -136,7 +136,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                         {
                             m_curToken = JsonToken.Boolean;
                             m_curValue = false;
-                            Skip(4);
+                            Skip(5);
                         }
                         else ReadString();
                     }
@@ -146,7 +146,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                         if (Look("null"))
                         {
                             m_curToken = JsonToken.Null;
-                            Skip(3);
+                            Skip(4);
                         }
                         else ReadString();
                     }
@@ -157,7 +157,7 @@ namespace System.Web.Mvc.Sencha.Serialization
                         {
                             m_curToken = JsonToken.Number;
                             m_curValue = float.NaN;
-                            Skip(2);
+                            Skip(3);
                         }
                         else ReadString();
                     }

@@ -24,7 +24,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 			typeof(int), typeof(long), typeof(sbyte), typeof(float),
 			typeof(ushort), typeof(uint), typeof(bool), typeof(char),
 			typeof(DateTime), typeof(DateTimeOffset), typeof(Guid), typeof(string),
-			typeof(TimeSpan), typeof(decimal), typeof(Stream), typeof(Uri)
+			typeof(TimeSpan), typeof(ulong), typeof(Stream), typeof(Uri)
 		};
 
 		private static readonly Type[] Numbers = new Type[]
@@ -295,7 +295,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
 		private void WriteArray(object value)
 		{
-			Type elementType = GetElementType(value.GetType());
+			Type elementType = GetElementType(value.GetType()) ?? typeof(object);
 
 			m_hierarchy.Push(value);
 
@@ -480,10 +480,10 @@ namespace System.Web.Mvc.Sencha.Serialization
 			if (Array.IndexOf(Primitives, nativeType) != -1 || nativeType.IsEnum)
 				
 				return ReadPrimitive(nativeType);
-			else if (IsCollection(nativeType))
-				return ReadArray(nativeType, GetElementType(nativeType));
 			else if (IsDictionary(nativeType) || nativeType == typeof(object))
 				return ReadDictionary(nativeType);
+			else if (IsCollection(nativeType))
+				return ReadArray(nativeType, GetElementType(nativeType));
 			else
 				return ReadObject(nativeType);
 		}

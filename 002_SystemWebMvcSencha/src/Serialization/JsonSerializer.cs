@@ -40,7 +40,7 @@ namespace System.Web.Mvc.Sencha.Serialization
             typeof( Guid ),
             typeof( String ),
             typeof( TimeSpan ),
-            typeof( Decimal ),
+            typeof( UInt64 ),
             typeof( Stream ),
             typeof( Uri )
         };
@@ -276,7 +276,7 @@ namespace System.Web.Mvc.Sencha.Serialization
 
         private void WriteArray( object value )
         {
-            Type elementType = GetElementType( value.GetType() );
+            Type elementType = GetElementType( value.GetType() ) ?? typeof( object );
 
 
             m_hierarchy.Push( value );
@@ -447,13 +447,13 @@ namespace System.Web.Mvc.Sencha.Serialization
             {
                 return ReadPrimitive( valueNativeType );
             }
-            else if( IsCollection( valueNativeType ) )
-            {
-                return ReadArray( valueNativeType, GetElementType( valueNativeType ) );
-            }
             else if( IsDictionary( valueNativeType ) || valueNativeType == typeof( object ) )
             {
                 return ReadDictionary( valueNativeType );
+            }
+            else if( IsCollection( valueNativeType ) )
+            {
+                return ReadArray( valueNativeType, GetElementType( valueNativeType ) );
             }
             else
             {

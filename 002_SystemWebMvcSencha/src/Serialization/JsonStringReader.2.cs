@@ -89,11 +89,11 @@ namespace System.Web.Mvc.Sencha.Serialization
         }
 
         /// <summary>
-        /// Skip symboles from current position.
+        /// Skip symboles from current position; the current symbol counts as the first one skipped.
         /// </summary>
         protected override void Skip(int symbolsToSkip)
         {
-            m_position += symbolsToSkip;
+            m_position += symbolsToSkip - 1;
         }
 
         #endregion

@@ -56,7 +56,8 @@ namespace System.Web.Mvc.Sencha.Serialization {
 
         protected override void Skip(int symbolsToSkip) {
 
-            m_position += symbolsToSkip;
+            // the current symbol counts as the first one skipped, as in the stream reader
+            m_position += symbolsToSkip - 1;
         }
     }
 }

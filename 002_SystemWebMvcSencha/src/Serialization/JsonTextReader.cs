@@ -210,7 +210,8 @@ namespace System.Web.Mvc.Sencha.Serialization
         /// </remarks>
         protected override void Skip(int symbolsToSkip)
         {
-            while (symbolsToSkip-- > 0)
+            // the current symbol counts as the first one skipped, as in the stream reader
+            while (--symbolsToSkip > 0)
             {
                 Advance();
             }

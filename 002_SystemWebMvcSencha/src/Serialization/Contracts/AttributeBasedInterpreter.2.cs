@@ -107,7 +107,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts {
 
             Type[] references;
             foreach(Attribute attribute in refAttributes) {
-                if(!refType.IsAssignableFrom(attribute.GetType()))
+                if(refType == null || !refType.IsAssignableFrom(attribute.GetType()))
                     continue;
 
                 references = null;

@@ -125,7 +125,7 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts {
 		}
 
 		private TypeConverter GetConverter(MetadataDescriptor descriptor, object metadataMember) {
-			var clarifyType = GetAttributeType(ContractAttributeKind.TypeClarification);
+			var clarifyType = GetAttributeType(ContractAttributeKind.Convertor);
 			if (clarifyType == null)
 				return TypeDescriptor.GetConverter(descriptor.GetMemberType(metadataMember));
 			var converterType = default(Type);
