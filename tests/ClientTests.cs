@@ -129,6 +129,10 @@ namespace Sencha.Tests
             }
             var closed = new Client("http://127.0.0.1:" + port + "/Router/Route");
             Assert.Equal(WebExceptionStatus.ConnectFailure, Assert.Throws<WebException>(() => closed.Call("Targets", "Greet", Args(), typeof(string))).Status);
+            // an unreachable server ends an asynchronous call with its error too
+            closed.Batched = false;
+            var unreachable = closed.Begin("Targets", "Greet", Args(), typeof(string));
+            Assert.Equal(WebExceptionStatus.ConnectFailure, Assert.Throws<WebException>(() => closed.End(unreachable)).Status);
         }
 
         [Fact]

@@ -1602,7 +1602,8 @@ namespace Lannera.Direct {
 
 		bool IHttpHandler.IsReusable {
 			get {
-				return true;
+				// the router keeps the request's controller context
+				return false;
 			}
 		}
 

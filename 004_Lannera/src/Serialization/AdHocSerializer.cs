@@ -23,9 +23,9 @@ namespace Lannera.Serialization
         {
             get
             {
-                if (m_contract == null)
+                if (m_contract != null)
                 {
-                    return DataContractCache.DefaultContract;
+                    return m_contract;
                 }
                 else
                 {

@@ -116,7 +116,7 @@ namespace Lannera.Direct.Api
 			this.IsJsonP = AllowJsonPAttribute.IsDefined(actionDescriptor) || controllerDescription.IsJsonP;
 			this.IsFormRequest = FormRequestAttribute.IsDefined(actionDescriptor);				
 			this.IsChildActionOnly = actionDescriptor.IsDefined<ChildActionOnlyAttribute>(true) || controllerDescription.IsChildActionOnly;
-			this.IsInputValidated = actionDescriptor.IsDefined<ValidateInputAttribute>(true) || controllerDescription.IsInputValidated;
+			this.IsInputValidated = actionDescriptor.GetAttributeValue<ValidateInputAttribute, bool?>(true, (a) => a.EnableValidation) ?? controllerDescription.IsInputValidated;
 			this.IsIgnored = actionDescriptor.IsDefined<NonDirectActionAttribute>(true) || actionDescriptor.IsDefined<NonActionAttribute>(true) || controllerDescription.IsNonDirect;
 
 			this.Caching = actionDescriptor.GetAttributeValue<OutputCacheAttribute, CacheParameters>(true, (a) => new CacheParameters(a))

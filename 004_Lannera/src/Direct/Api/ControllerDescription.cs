@@ -139,7 +139,7 @@ namespace Lannera.Direct.Api
 			this.IsJsonP = AllowJsonPAttribute.IsDefined(controllerDescription);
 			this.IsParallel = AllowParallelAttribute.IsDefined(controllerDescription.ControllerType);
 			this.IsChildActionOnly = controllerDescription.IsDefined<ChildActionOnlyAttribute>(true);
-			this.IsInputValidated = controllerDescription.IsDefined<ValidateInputAttribute>(true);
+			this.IsInputValidated = controllerDescription.GetAttributeValue<ValidateInputAttribute, bool>(true, (a) => a.EnableValidation);
 			this.IsNonDirect = controllerDescription.IsDefined<NonDirectActionAttribute>(true);
 
 			if (controllerDescription.IsDefined(typeof(OutputCacheAttribute), true))
@@ -186,7 +186,9 @@ namespace Lannera.Direct.Api
 				ActionDescription action = new ActionDescription(this, actionDescriptor);
 				DescriptionCache.PutActionDescription(actionDescriptor, action);
 
-				this.m_actionByName.Add(action.Name, action);
+				// overloads such as separate GET and POST handlers share one name and one entry
+				if (!this.m_actionByName.ContainsKey(action.Name))
+					this.m_actionByName.Add(action.Name, action);
 			}
 		}
 

@@ -154,11 +154,8 @@ namespace Lannera.Direct.Client {
 
             internal void EndInvoke() {
                 if (!IsCompleted) {
+                    // the handle is shared by every request of the batch, so it stays open for the others
                     AsyncWaitHandle.WaitOne();
-
-                    // This is important, in case somebody starts ML after EndInvoke
-                    AsyncWaitHandle.Close();
-                    m_AsyncWaitHandle = null;
                 }
                 if (Error != null) {
                     ReflectionExtentions.TryToPreserveStackTrace(Error);
@@ -198,7 +195,13 @@ namespace Lannera.Direct.Client {
                 this.HttpRequest = request;
 
                 if (!(request is FileWebRequest)) {
-                    WriteRequests();
+                    try {
+                        WriteRequests();
+                    } catch (Exception e) {
+                        // an unreachable server ends the batch with its error
+                        SetAsCompleted(e, sync);
+                        return;
+                    }
                 } else {
                     request.Method = "GET";
                 }
@@ -293,10 +296,12 @@ namespace Lannera.Direct.Client {
             /// <param name="completedSynchronously">thread has been blocked by sync call</param>
             private void SetAsCompleted(Exception exception, bool completedSynchronously) {
 
-                // Set the result
-                this.m_exception = exception;
-                int previousState = Interlocked.Exchange(ref m_CompletedState, completedSynchronously ? c_StateCompletedSynchronously : c_StateCompletedAsynchronously);
-                if (previousState != c_StatePending) throw new InvalidOperationException("You can set a result only once");
+                // Set the result once: an abort and the aborted response may both try
+                lock (this) {
+                    if (Thread.VolatileRead(ref m_CompletedState) != c_StatePending) return;
+                    this.m_exception = exception;
+                    Interlocked.Exchange(ref m_CompletedState, completedSynchronously ? c_StateCompletedSynchronously : c_StateCompletedAsynchronously);
+                }
 
                 // If a callback method was set, call it
 
@@ -555,11 +560,11 @@ namespace Lannera.Direct.Client {
                 result = batch.Add(request, resultType, callback, state);
                 batch.Execute(false);
             } else {
-                if (m_currentBatch == null) {
-                    m_currentBatch = new Batch(this);
-                }
-
-                lock (m_currentBatch) {
+                // the timer takes the current batch under the same lock
+                lock (m_dispatchTimer) {
+                    if (m_currentBatch == null) {
+                        m_currentBatch = new Batch(this);
+                    }
                     result = m_currentBatch.Add(request, resultType, callback, state);
                     m_dispatchTimer.Change(DispatchPeriod, Timeout.Infinite);
                 }
@@ -572,7 +577,8 @@ namespace Lannera.Direct.Client {
             var batch = state as Batch;
 
             if (batch == null) 
-                batch = Interlocked.Exchange(ref m_currentBatch, null);
+                lock (m_dispatchTimer)
+                    batch = Interlocked.Exchange(ref m_currentBatch, null);
 
             if (batch == null || batch.Requests.Count == 0)
                 return;

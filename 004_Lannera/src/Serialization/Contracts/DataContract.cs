@@ -32,7 +32,8 @@ namespace Lannera.Serialization.Contracts
         /// </value>
         public ICollection<TypeInfo> KnownTypes
         {
-            get { return m_allTypes.Values; }
+            // a copy taken under the lock, as the contract may grow meanwhile
+            get { lock (this.m_syncObj) return new List<TypeInfo>(m_allTypes.Values); }
         }
 
         /// <summary>
@@ -230,6 +231,8 @@ namespace Lannera.Serialization.Contracts
                 {
                     return EmptyTypes;
                 }
+                // a copy, as more heirs may be added meanwhile
+                list = new List<TypeInfo>(list);
             }
             return list;
         }

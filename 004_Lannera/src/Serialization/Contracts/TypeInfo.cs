@@ -215,8 +215,8 @@ namespace Lannera.Serialization.Contracts
 		/// <returns>A hash code for this instance, suitable for use in hashing algorithms and data structures like a hash table.</returns>
 		public override int GetHashCode()
 		{
-			// Hashes Name, treating an unset null Name as the empty string.
-			return (Name ?? String.Empty).GetHashCode();
+			// Hashes the described CLR type, as Equals compares it.
+			return m_type == null ? 0 : m_type.GetHashCode();
 		}
 
 		/// <summary>Determines whether the specified <see cref="TypeInfo"/> is equal to this instance.</summary>

@@ -35,7 +35,8 @@ namespace Lannera.Serialization.Strategies {
 					member = m;
 				else
 					member = BestMatch( reader, member, m );
-			if ( member != null )
+			// only ever narrowed to an heir: a base member met later keeps the heir
+			if ( member != null && member.DeclaringType.IsDescendantOf( type ) )
 				type = member.DeclaringType;
 			return member;
 		}

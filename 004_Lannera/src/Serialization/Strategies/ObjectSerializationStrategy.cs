@@ -115,6 +115,12 @@ public abstract class ObjectSerializationStrategy : SerializationStrategy
                 }
             }
 
+        // The input ended before the object was closed
+        if (reader.Token != JsonToken.ObjectEnd)
+            {
+            throw new UnexpectedToken(reader, JsonToken.ObjectEnd);
+            }
+
         context.Hierarchy.Pop ();
 
         // If no exception happened, we build object instance and populate its members

@@ -56,6 +56,8 @@ namespace Lannera.Serialization.Strategies {
 
 			if ( reader.Value is string )
 				return TryParse( reader.Value as string, m_primitiveType, isNullable, context.Format, context.DateTimeFormats );
+			else if ( m_primitiveType.IsEnum )
+				return Enum.ToObject( m_primitiveType, Convert.ChangeType( reader.Value, Enum.GetUnderlyingType( m_primitiveType ), context.Format ) );
 			else
 				return Convert.ChangeType( reader.Value, m_primitiveType, context.Format );
 		}
@@ -182,7 +184,7 @@ namespace Lannera.Serialization.Strategies {
 				type = type.GetElementType();
 			if ( type.IsGenericType && type.GetGenericTypeDefinition() == typeof( Nullable<> ) )
 				type = Nullable.GetUnderlyingType( type );
-			return !(Array.IndexOf( Primitives, type ) == -1);
+			return type.IsEnum || !(Array.IndexOf( Primitives, type ) == -1);
 		}
 
 		public override string ToString()

@@ -48,16 +48,21 @@ namespace Lannera.Serialization.Strategies {
 			int bufferSize = 1024 * 1024 * 3;
 			byte[] buffer = new byte[bufferSize];
 			string base64;
+			int bytesRead = 0, count;
 			if (stream.CanSeek && stream.Length < bufferSize) {
-				stream.Read( buffer, 0, buffer.Length );
-				base64 = Convert.ToBase64String( buffer, 0, (int)stream.Length );
+				// the bytes from the stream's position on, however many reads they take
+				while ((count = stream.Read( buffer, bytesRead, buffer.Length - bytesRead )) > 0)
+					bytesRead += count;
+				base64 = Convert.ToBase64String( buffer, 0, bytesRead );
 				writer.WriteStringLiteral( base64 );
 				return;
 			}
 
-			int bytesRead = 0;
 			writer.WriteJson( "\"" );
 			while ((bytesRead = stream.Read( buffer, 0, buffer.Length )) > 0) {
+				// every chunk but the last fills the buffer, a multiple of three bytes, so no padding falls inside the text
+				while (bytesRead < buffer.Length && (count = stream.Read( buffer, bytesRead, buffer.Length - bytesRead )) > 0)
+					bytesRead += count;
 				base64 = Convert.ToBase64String( buffer, 0, bytesRead );
 				writer.WriteJson( base64 );
 			}
