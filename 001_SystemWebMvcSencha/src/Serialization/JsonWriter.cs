@@ -312,7 +312,11 @@ namespace System.Web.Mvc.Sencha.Serialization
             WriteInternal('\"');
             // Formats with the date pattern and the NumberFormat provider, then wraps the text in
             // double quotes as a string.
-            WriteInternal(((DateTime)date).ToString(m_dateTimeFormat, NumberFormat));
+            // A local time is turned to UTC before a format that labels it as UTC ('Z').
+            DateTime value = (DateTime)date;
+            if (value.Kind == DateTimeKind.Local && m_dateTimeFormat.EndsWith("Z"))
+                value = value.ToUniversalTime();
+            WriteInternal(value.ToString(m_dateTimeFormat, NumberFormat));
             WriteInternal('\"');
         }
         /// <summary>

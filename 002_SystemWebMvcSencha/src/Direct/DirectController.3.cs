@@ -194,8 +194,8 @@ namespace System.Web.Mvc.Sencha.Direct {
                             if (obj != null && parameters[i].ParameterType != typeof(string)) {
                                 obj = Lannera.Serialization.Json.DeserializeFromString(parameters[i].ParameterType, pValue);
                             }
-                            if (parStack.ContainsKey(name))
-                                values[name] = obj;
+                            // an omitted parameter gets null, as in the array branch
+                            values[name] = obj;
                         }
 
                         return values;

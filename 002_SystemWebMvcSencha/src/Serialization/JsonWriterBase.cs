@@ -222,7 +222,11 @@ namespace System.Web.Mvc.Sencha.Serialization
             }
 
             WriteInternal( '"' );
-            WriteInternal( ((DateTime)date).ToString(m_dateTimeFormat, NumberFormat) );
+            // a local time is turned to UTC before a format that labels it as UTC ('Z')
+            var value = (DateTime)date;
+            if ( value.Kind == DateTimeKind.Local && m_dateTimeFormat.EndsWith( "Z" ) )
+                value = value.ToUniversalTime();
+            WriteInternal( value.ToString(m_dateTimeFormat, NumberFormat) );
             WriteInternal( '"' );
         }
 
