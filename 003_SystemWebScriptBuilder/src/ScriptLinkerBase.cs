@@ -212,16 +212,16 @@ namespace System.Web.ScriptBuilder
 				if (cacheLocation != OutputCacheLocation.Client)
 				{
 					if (cacheVaryByContentEnc != null)
-						foreach (String VARY in cacheVaryByContentEnc.Split(semicolon))
-							cachePolicy.VaryByContentEncodings[VARY.Trim()] = true;
+						foreach (String vary in cacheVaryByContentEnc.Split(semicolon))
+							cachePolicy.VaryByContentEncodings[vary.Trim()] = true;
 
 					if (cacheVaryByHeader != null)
-						foreach (String VARY in cacheVaryByHeader.Split(semicolon))
-							cachePolicy.VaryByHeaders[VARY.Trim()] = true;
+						foreach (String vary in cacheVaryByHeader.Split(semicolon))
+							cachePolicy.VaryByHeaders[vary.Trim()] = true;
 
 					if (cacheLocation != OutputCacheLocation.Downstream && !String.IsNullOrEmpty(cacheVaryByParam))
-						foreach (String VARY in cacheVaryByParam.Split(semicolon))
-							cachePolicy.VaryByParams[VARY.Trim()] = true;
+						foreach (String vary in cacheVaryByParam.Split(semicolon))
+							cachePolicy.VaryByParams[vary.Trim()] = true;
 				}
 			}
 
@@ -443,14 +443,13 @@ namespace System.Web.ScriptBuilder
 		/// </summary>
 		public void AddLinker(string virtualPath)
 		{
-			ScriptLinkerBase ls = (ScriptLinkerBase)BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase));
+			ScriptLinkerBase linker = (ScriptLinkerBase)BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase));
 
-			if (ls == null)
+			if (linker == null)
 				throw new ArgumentException(Loc.GetString("Exception_HandlerIsNotFoundOrHasWrongType", virtualPath), "virtualPath");
 
-			List<ScriptChunk> chunks = ls.GetChunks(Context, ToAbsolute(virtualPath));
-			CacheDependency[] cds = ls.GetCacheDependencies();
-			AddCacheDependencies(cds);
+			List<ScriptChunk> chunks = linker.GetChunks(Context, ToAbsolute(virtualPath));
+			AddCacheDependencies(linker.GetCacheDependencies());
 
 			m_chunks.AddRange(chunks);
 		}
@@ -797,9 +796,9 @@ namespace System.Web.ScriptBuilder
 			for (i = 0; i < m_chunks.Count; i++)
 			{
 				ScriptChunk sc = m_chunks[i];
-				List<string> lu = null;
-				ScriptChunk[] deDeps = new ScriptChunk[sc.Dependencies.Length];
-				chunkToChunkDependencyMap[sc] = deDeps;
+				List<string> unresolved = null;
+				ScriptChunk[] chunkDependencies = new ScriptChunk[sc.Dependencies.Length];
+				chunkToChunkDependencyMap[sc] = chunkDependencies;
 
 				for (int j = 0; j < sc.Dependencies.Length; j++)
 				{
@@ -808,18 +807,18 @@ namespace System.Web.ScriptBuilder
 					// Either resolve the item or add it to the list of unresolved dependencies
 					if (!realPathToChunk.TryGetValue(path, out dep))
 					{
-						if (lu == null)
-							lu = new List<string>(sc.Dependencies.Length);
-						lu.Add(path);
+						if (unresolved == null)
+							unresolved = new List<string>(sc.Dependencies.Length);
+						unresolved.Add(path);
 					}
 					else
 					{
-						deDeps[j] = dep;
+						chunkDependencies[j] = dep;
 					}
 				}
 
-				if (lu != null)
-					sc.UnresolvedDependencies = lu.ToArray();
+				if (unresolved != null)
+					sc.UnresolvedDependencies = unresolved.ToArray();
 			}
 
 			UInt16 changes = 0;
@@ -829,15 +828,15 @@ namespace System.Web.ScriptBuilder
 				for (i = 0; i < m_chunks.Count; i++)
 				{
 					ScriptChunk sc = m_chunks[i];
-					ScriptChunk[] deDeps = chunkToChunkDependencyMap[sc];
+					ScriptChunk[] chunkDependencies = chunkToChunkDependencyMap[sc];
 					if (sc.DependencyDepth == -1)
 					{
 						// Not processed yet.
 						short maxDep = 0;
 						bool hasUnprocessedDependency = false;
-						for (int j = 0; j < deDeps.Length; j++)
+						for (int j = 0; j < chunkDependencies.Length; j++)
 						{
-							ScriptChunk dep = deDeps[j];
+							ScriptChunk dep = chunkDependencies[j];
 							if (dep != null && !object.ReferenceEquals(dep, sc))
 							{
 								if (dep.DependencyDepth == -1)

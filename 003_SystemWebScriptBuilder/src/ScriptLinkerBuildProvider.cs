@@ -17,9 +17,9 @@ namespace System.Web.ScriptBuilder {
          configStream.Position = 0;
          m_typeName = CreateValidIdentifier(VirtualPath);
 
-         var code = new CodeTypeDeclaration(m_typeName);
-         code.BaseTypes.Add(new CodeTypeReference(typeof(ScriptLinkerBase)));
-         code.Attributes = MemberAttributes.Final | MemberAttributes.Public;
+         var linkerType = new CodeTypeDeclaration(m_typeName);
+         linkerType.BaseTypes.Add(new CodeTypeReference(typeof(ScriptLinkerBase)));
+         linkerType.Attributes = MemberAttributes.Final | MemberAttributes.Public;
 
          var typeCtr = new CodeConstructor();
          typeCtr.Attributes = MemberAttributes.Public;
@@ -57,24 +57,19 @@ namespace System.Web.ScriptBuilder {
             if (sourcesEl != null) {
                foreach (var sourceEl in sourcesEl.Elements()) {
                   if (string.Equals(sourceEl.Name.LocalName, "code")) {
-                     var m = ReadCodeDeclaration(sourceEl);
-                     method.Statements.Add(m);
+                     method.Statements.Add(ReadCodeDeclaration(sourceEl));
                   }
                   else if (string.Equals(sourceEl.Name.LocalName, "file")) {
-                     var m = ReadFileDeclaration(sourceEl);
-                     method.Statements.Add(m);
+                     method.Statements.Add(ReadFileDeclaration(sourceEl));
                   }
                   else if (string.Equals(sourceEl.Name.LocalName, "directory")) {
-                     var m = ReadDirectoryDeclaration(sourceEl);
-                     method.Statements.Add(m);
+                     method.Statements.Add(ReadDirectoryDeclaration(sourceEl));
                   }
                   else if (string.Equals(sourceEl.Name.LocalName, "linker")) {
-                     var m = ReadCLinkerDeclaration(sourceEl);
-                     method.Statements.Add(m);
+                     method.Statements.Add(ReadLinkerDeclaration(sourceEl));
                   }
                   else if (string.Equals(sourceEl.Name.LocalName, "files")) {
-                     var m = ReadFilesDeclaration(sourceEl);
-                     method.Statements.Add(m);
+                     method.Statements.Add(ReadFilesDeclaration(sourceEl));
                   }
                   else {
                      throw new XmlException(Loc.GetString("Exception_ScriptBuilderUnknownElementInDeclaration", declaration.Name, "code|file|directory|handler|files"));
@@ -91,10 +86,10 @@ namespace System.Web.ScriptBuilder {
          {
             var globalNamespace = new CodeNamespace("System.Web.ScriptBuilder");
 
-            code.Members.Add(method);
-            code.Members.Add(typeCtr);
+            linkerType.Members.Add(method);
+            linkerType.Members.Add(typeCtr);
 
-            globalNamespace.Types.Add(code);
+            globalNamespace.Types.Add(linkerType);
             compileUnit.Namespaces.Add(globalNamespace);
             assemblyBuilder.AddCodeCompileUnit(this, compileUnit);
          }
@@ -189,8 +184,8 @@ namespace System.Web.ScriptBuilder {
          }
       }
 
-      private string CreateValidIdentifier(string p) {
-         var sb = new StringBuilder(p);
+      private string CreateValidIdentifier(string virtualPath) {
+         var sb = new StringBuilder(virtualPath);
          for (int i = 0; i < sb.Length; i++) {
             if (!Char.IsLetterOrDigit(sb[i])) {
                sb[i] = '_';
@@ -203,29 +198,25 @@ namespace System.Web.ScriptBuilder {
       }
 
       private CodeMethodInvokeExpression ReadCodeDeclaration(System.Xml.Linq.XElement declaration) {
-         var method = new CodeMethodInvokeExpression(thisRef, "AddCode", new CodePrimitiveExpression(declaration.Value));
-         return method;
+         return new CodeMethodInvokeExpression(thisRef, "AddCode", new CodePrimitiveExpression(declaration.Value));
       }
 
       private CodeMethodInvokeExpression ReadFileDeclaration(System.Xml.Linq.XElement declaration) {
          CodeExpression path = GetPrimitive(declaration, "path");
          CodeExpression encoding = GetEncoding(declaration);
-         var addFileMethod = new CodeMethodInvokeExpression(thisRef, "AddFile", path, encoding);
-         return addFileMethod;
+         return new CodeMethodInvokeExpression(thisRef, "AddFile", path, encoding);
       }
 
       private CodeMethodInvokeExpression ReadDirectoryDeclaration(System.Xml.Linq.XElement declaration) {
          CodeExpression path = GetPrimitive(declaration, "path");
 
          var encoding = GetEncoding(declaration);
-         var addDirectoryMethod = new CodeMethodInvokeExpression(thisRef, "AddDirectory", path, encoding);
-         return addDirectoryMethod;
+         return new CodeMethodInvokeExpression(thisRef, "AddDirectory", path, encoding);
       }
 
-      private CodeMethodInvokeExpression ReadCLinkerDeclaration(System.Xml.Linq.XElement declaration) {
+      private CodeMethodInvokeExpression ReadLinkerDeclaration(System.Xml.Linq.XElement declaration) {
          CodeExpression path = GetPrimitive(declaration, "path");
-         var addLinkerMethod = new CodeMethodInvokeExpression(thisRef, "AddLinker", path);
-         return addLinkerMethod;
+         return new CodeMethodInvokeExpression(thisRef, "AddLinker", path);
       }
 
       private CodeMethodInvokeExpression ReadFilesDeclaration(System.Xml.Linq.XElement declaration) {
@@ -234,12 +225,11 @@ namespace System.Web.ScriptBuilder {
          var encoding = GetEncoding(declaration);
          CodeExpression sorter = GetSorter(declaration);
 
-         var method = new CodeMethodInvokeExpression(thisRef, "AddFiles", include, exclude, sorter, encoding);
-         return method;
+         return new CodeMethodInvokeExpression(thisRef, "AddFiles", include, exclude, sorter, encoding);
       }
 
       private CodeExpression GetListOf(System.Xml.Linq.XElement declaration, string elementName) {
-         var array = new CodeArrayCreateExpression(typeof(string), (CodeExpression)new CodePrimitiveExpression(declaration.Elements(elementName).Count()));
+         var array = new CodeArrayCreateExpression(typeof(string), new CodePrimitiveExpression(declaration.Elements(elementName).Count()));
          foreach (var includeEl in declaration.Elements(elementName)) {
             var item = GetPrimitive(includeEl, "path");
             array.Initializers.Add(item);

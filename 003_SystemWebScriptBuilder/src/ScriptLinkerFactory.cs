@@ -7,11 +7,7 @@ namespace System.Web.ScriptBuilder {
          return this.GetHandlerHelper(context, requestType, virtualPath, path);
       }
       private IHttpHandler GetHandlerHelper(HttpContext context, string requestType, string virtualPath, string physicalPath) {
-         var js = BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase)) as ScriptLinkerBase;
-         if (js == null) {
-            return null;
-         }
-         return js;
+         return BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase)) as ScriptLinkerBase;
       }
 
       public virtual void ReleaseHandler(IHttpHandler handler) {
