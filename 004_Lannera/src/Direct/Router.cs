@@ -354,7 +354,7 @@ namespace Lannera.Direct {
 		private sealed class FakeHttpContext : HttpContextBase {
 			public override HttpResponseBase Response {
 				get {
-					return this.responce ?? this.context.Response;
+					return this.response ?? this.context.Response;
 				}
 			}
 
@@ -498,16 +498,16 @@ namespace Lannera.Direct {
 
 			private HttpContextBase context;
 			private HttpRequestBase request;
-			private HttpResponseBase responce;
+			private HttpResponseBase response;
 
-			public FakeHttpContext(HttpContextBase context, HttpRequestBase request, HttpResponseBase responce) {
+			public FakeHttpContext(HttpContextBase context, HttpRequestBase request, HttpResponseBase response) {
 				if(context == null) {
 					throw new ArgumentNullException("context");
 				}
 
 				this.context = context;
 				this.request = request;
-				this.responce = responce;
+				this.response = response;
 			}
 
 			public override void AddError(Exception errorInfo) {
@@ -1315,9 +1315,9 @@ namespace Lannera.Direct {
 						this.writer.Flush();
 					}
 
-					while ((count = fileStream.Read(buffer, 0, (int)Math.Min((long)buffer.Length, length))) > 0 && length > 0L) {
+					while ((count = fileStream.Read(buffer, 0, (int)Math.Min(buffer.Length, length))) > 0 && length > 0L) {
 						this.output.Write(buffer, 0, count);
-						length -= (long)count;
+						length -= count;
 					}
 
 					fileStream.Close();
@@ -1385,7 +1385,7 @@ namespace Lannera.Direct {
 					}
 
 					while ((count = fileStream.Read(buffer, 0, buffer.Length)) > 0) {
-						size -= (long)count;
+						size -= count;
 						if (size < 0L) {
 							count += (int)size;
 						}

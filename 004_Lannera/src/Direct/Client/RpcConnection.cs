@@ -246,21 +246,19 @@ namespace Lannera.Direct.Client {
                 }
             }
             private IncomingResponse[] ReadResponses() {
-                Lannera.Direct.Client.RpcConnection.IncomingResponse[] result;
+                IncomingResponse[] result;
                 //Emulate bad internet, slow stream
                 if (InternalTestsReadResponseDelay != 0) {
-                    System.Threading.Thread.Sleep(InternalTestsReadResponseDelay);
+                    Thread.Sleep(InternalTestsReadResponseDelay);
                 }
-                using (var responseSteam = HttpResponse.GetResponseStream()) {
+                using (var responseStream = HttpResponse.GetResponseStream()) {
                     var ser = new JsonSerializer(typeof(IncomingResponse[]));
                     byte[] buff = new byte[4096];
                     int len = 0;
                     MemoryStream memStream = new MemoryStream();
-                    while ((len = responseSteam.Read(buff, 0, buff.Length)) > 0) {
+                    while ((len = responseStream.Read(buff, 0, buff.Length)) > 0) {
                         memStream.Write(buff, 0, len);
                     }
-                    memStream.Position = 0;
-                    var str = new StreamReader(memStream).ReadToEnd();
                     memStream.Position = 0;
                     result = (IncomingResponse[])ser.ReadObject(memStream);
                 }
@@ -359,7 +357,7 @@ namespace Lannera.Direct.Client {
                 internal set;
             }
 
-            public Lannera.Serialization.JsonString Result {
+            public JsonString Result {
                 get;
                 internal set;
             }
@@ -531,8 +529,7 @@ namespace Lannera.Direct.Client {
             if (res.Batch == null) {
                 throw new ArgumentException("Request is in invalid state. Batch is not set");
             }
-            bool result2 = res.Batch.Abort(res);
-            return result2;
+            return res.Batch.Abort(res);
         }
 
         private Object BatchRequestSync(OutgoingRequest request, Type returnType) {

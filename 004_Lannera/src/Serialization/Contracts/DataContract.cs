@@ -203,12 +203,12 @@ namespace Lannera.Serialization.Contracts
             }
             Contract.ForAll(types, t => t != null);
 
-            TypeInfo[] array = new TypeInfo[types.Count];
+            TypeInfo[] knownTypes = new TypeInfo[types.Count];
             for (int index = 0; index < types.Count; index++)
             {
-                array[index] = this.AddKnownType(types[index]);
+                knownTypes[index] = this.AddKnownType(types[index]);
             }
-            return array;
+            return knownTypes;
         }
 
         /// <summary>

@@ -375,23 +375,21 @@ namespace Lannera.Serialization.Contracts
             if (x == null && y == null) { return 0; }
             if (x == null) { return -1; }
             if (y == null) { return 1; }
-            DataMemberAttribute attribute = FindAttribute<DataMemberAttribute>(x.Attributes);
-            DataMemberAttribute attribute2 = FindAttribute<DataMemberAttribute>(y.Attributes);
-            int num = GetMemberDepth(x.DeclaringType);
-            int num2 = GetMemberDepth(y.DeclaringType);
-            int num3 = (attribute != null) ? (attribute.Order * 2) : ((x.Ordinal * 2) - 1);
-            int num4 = (attribute2 != null) ? (attribute2.Order * 2) : ((y.Ordinal * 2) - 1);
-            string str = x.Name;
-            string str2 = y.Name;
-            if (num == num2)
+            DataMemberAttribute attributeX = FindAttribute<DataMemberAttribute>(x.Attributes);
+            DataMemberAttribute attributeY = FindAttribute<DataMemberAttribute>(y.Attributes);
+            int depthX = GetMemberDepth(x.DeclaringType);
+            int depthY = GetMemberDepth(y.DeclaringType);
+            int orderX = (attributeX != null) ? (attributeX.Order * 2) : ((x.Ordinal * 2) - 1);
+            int orderY = (attributeY != null) ? (attributeY.Order * 2) : ((y.Ordinal * 2) - 1);
+            if (depthX == depthY)
             {
-                if (num3 == num4)
+                if (orderX == orderY)
                 {
-                    return str.CompareTo(str2);
+                    return x.Name.CompareTo(y.Name);
                 }
-                return num3.CompareTo(num4);
+                return orderX.CompareTo(orderY);
             }
-            return num.CompareTo(num2);
+            return depthX.CompareTo(depthY);
         }
 
         private static bool HasAttribute<AttrT>(object[] attributes) where AttrT : Attribute
