@@ -560,14 +560,14 @@ namespace System.Web.Mvc.Sencha.Direct
 				using (var fs = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
 				{
 					output.Capacity += (int)fs.Length;
-					int num = 0;
+					int count = 0;
 					if (writer != null)
 					{
 						writer.Flush();
 					}
-					while ((num = fs.Read(buffer, 0, buffer.Length)) > 0)
+					while ((count = fs.Read(buffer, 0, buffer.Length)) > 0)
 					{
-						output.Write(buffer, 0, num);
+						output.Write(buffer, 0, count);
 					}
 					fs.Close();
 				}
@@ -597,19 +597,19 @@ namespace System.Web.Mvc.Sencha.Direct
 				{
 					output.Capacity += (int)size;
 					fs.Seek(offset, System.IO.SeekOrigin.Begin);
-					int num = 0;
+					int count = 0;
 					if (writer != null)
 					{
 						writer.Flush();
 					}
-					while ((num = fs.Read(buffer, 0, buffer.Length)) > 0)
+					while ((count = fs.Read(buffer, 0, buffer.Length)) > 0)
 					{
-						size -= (long)num;
+						size -= count;
 						if (size < 0L)
 						{
-							num += (int)size;
+							count += (int)size;
 						}
-						output.Write(buffer, 0, num);
+						output.Write(buffer, 0, count);
 						if (size <= 0L)
 						{
 							break;

@@ -9,13 +9,11 @@ namespace System.Web.Mvc.Sencha.Direct
     {
         public object BindModel(ControllerContext controllerContext, ModelBindingContext bindingContext)
         {
-            object modelInstance = null;
             Type modelType = bindingContext.ModelType;
             Stream postDataStream = controllerContext.HttpContext.Request.InputStream;
             postDataStream.Position = 0;
 
-            modelInstance = Json.Deserialize(modelType, postDataStream);
-            return modelInstance;
+            return Json.Deserialize(modelType, postDataStream);
         }
     }
 
