@@ -180,9 +180,9 @@ namespace System.Web.Mvc.Sencha.Building
 
                         if (location != OutputCacheLocation.Downstream && !string.IsNullOrEmpty(cacheByParams))
                         {
-                            foreach (string str2 in cacheByParams.Split(cacheSplitters))
+                            foreach (string paramStr in cacheByParams.Split(cacheSplitters))
                             {
-                                cchInstance.VaryByParams[str2.Trim()] = true;
+                                cchInstance.VaryByParams[paramStr.Trim()] = true;
                             }
                         }
                     }

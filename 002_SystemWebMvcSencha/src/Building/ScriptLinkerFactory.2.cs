@@ -14,11 +14,7 @@ namespace System.Web.Mvc.Sencha.Building
 
         IHttpHandler GetHandlerHelper(HttpContext context, string requestType, string virtualPath, string physicalPath)
         {
-            ScriptLinkerBase res = BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase)) as ScriptLinkerBase;
-            if (res == null)
-                return null;
-
-            return res;
+            return BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase)) as ScriptLinkerBase;
         }
 
         public virtual void ReleaseHandler(IHttpHandler handler)

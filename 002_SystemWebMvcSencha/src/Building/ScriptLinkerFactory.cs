@@ -22,13 +22,7 @@ namespace System.Web.Mvc.Sencha.Building
 
         private IHttpHandler GetHandlerHelper(HttpContext context, string requestType, string virtualPath, string physicalPath)
         {
-            ScriptLinkerBase result = BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase)) as ScriptLinkerBase;
-            if (result == null)
-            {
-                return null;
-            }
-
-            return result;
+            return BuildManager.CreateInstanceFromVirtualPath(virtualPath, typeof(ScriptLinkerBase)) as ScriptLinkerBase;
         }
 
         /// <summary>

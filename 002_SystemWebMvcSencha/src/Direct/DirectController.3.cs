@@ -113,11 +113,11 @@ namespace System.Web.Mvc.Sencha.Direct {
                         ns = contr.Namespace;
                 }
 
-                RemotingApi api2 = new RemotingApi();
+                RemotingApi generatedApi = new RemotingApi();
                 Dictionary<string, RemotingAction[]> map = new Dictionary<string, RemotingAction[]>();
-                api2.Url = url;
-                api2.Type = "remoting";
-                api2.Namespace = ns;
+                generatedApi.Url = url;
+                generatedApi.Type = "remoting";
+                generatedApi.Namespace = ns;
                 List<RemotingAction> actions = new List<RemotingAction>();
 
                 foreach (MethodInfo method in this.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)) {
@@ -150,10 +150,10 @@ namespace System.Web.Mvc.Sencha.Direct {
                     actions.Add(act);
                 }
                 map.Add(name, actions.ToArray());
-                api2.Actions = map;
+                generatedApi.Actions = map;
 
-                lock (s_GeneratedApis) s_GeneratedApis[this.GetType()] = api2;
-                api = api2;
+                lock (s_GeneratedApis) s_GeneratedApis[this.GetType()] = generatedApi;
+                api = generatedApi;
             }
 
             return Json(api);
@@ -173,11 +173,11 @@ namespace System.Web.Mvc.Sencha.Direct {
                         for (int i = 0; i < parameters.Length; i++) {
                             if (i < parStack.Length) {
                                 string pValue = parStack[i];
-                                object obj = pValue;
-                                if (obj != null && parameters[i].ParameterType != typeof(string)) {
-                                    obj = Lannera.Serialization.Json.DeserializeFromString(parameters[i].ParameterType, pValue);
+                                object parameterValue = pValue;
+                                if (parameterValue != null && parameters[i].ParameterType != typeof(string)) {
+                                    parameterValue = Lannera.Serialization.Json.DeserializeFromString(parameters[i].ParameterType, pValue);
                                 }
-                                values.Add(parameters[i].ParameterName, obj);
+                                values.Add(parameters[i].ParameterName, parameterValue);
                             }
                             else {
                                 values.Add(parameters[i].ParameterName, null);
@@ -190,12 +190,12 @@ namespace System.Web.Mvc.Sencha.Direct {
                         for (int i = 0; i < parameters.Length; i++) {
                             string name = parameters[i].ParameterName;
                             string pValue = parStack.ContainsKey(name) ? parStack[name] : null;
-                            object obj = pValue;
-                            if (obj != null && parameters[i].ParameterType != typeof(string)) {
-                                obj = Lannera.Serialization.Json.DeserializeFromString(parameters[i].ParameterType, pValue);
+                            object parameterValue = pValue;
+                            if (parameterValue != null && parameters[i].ParameterType != typeof(string)) {
+                                parameterValue = Lannera.Serialization.Json.DeserializeFromString(parameters[i].ParameterType, pValue);
                             }
                             // an omitted parameter gets null, as in the array branch
-                            values[name] = obj;
+                            values[name] = parameterValue;
                         }
 
                         return values;

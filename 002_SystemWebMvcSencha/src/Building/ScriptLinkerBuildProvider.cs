@@ -82,7 +82,7 @@ namespace System.Web.Mvc.Sencha.Building {
                             CodeMethodInvokeExpression linkerParam = ReadDirectoryDeclaration(s);
                             collectMethod.Statements.Add(linkerParam);
                         } else if (string.Equals(s.Name.LocalName, "linker")) {
-                            CodeMethodInvokeExpression linkerParam = ReadCLinkerDeclaration(s);
+                            CodeMethodInvokeExpression linkerParam = ReadLinkerDeclaration(s);
                             collectMethod.Statements.Add(linkerParam);
                         } else if (string.Equals(s.Name.LocalName, "files")) {
                             CodeMethodInvokeExpression linkerParam = ReadFilesDeclaration(s);
@@ -294,7 +294,7 @@ namespace System.Web.Mvc.Sencha.Building {
             return linkerParam;
         }
 
-        private CodeMethodInvokeExpression ReadCLinkerDeclaration(XElement declaration) {
+        private CodeMethodInvokeExpression ReadLinkerDeclaration(XElement declaration) {
             CodeExpression path = GetPrimitive(declaration, "path");
             var linkerParam = new CodeMethodInvokeExpression(
                 thisRef,
