@@ -181,7 +181,7 @@ namespace System.Web.Mvc.Sencha.Direct
 			MemoryStream outputStream = new MemoryStream(1024 * 100);
 			FakeHttpContext fakeContext = new FakeHttpContext(current,
 				new FakeHttpRequest(current.Request) { RawUrlOverride = rawUrl + ucHelper.Action(actionName, controllerName), FormOverride = form, QueryStringOverride = queryString, ParamsOverride = @params },
-				new FakeHttpResponce(current.Response, outputStream));
+				new FakeHttpResponse(current.Response, outputStream));
 
 			var routeManager = System.Web.Routing.RouteTable.Routes;
 			VirtualPathData virtualPathData = routeManager.GetVirtualPath(this.ControllerContext.RequestContext, routeValues);
@@ -282,18 +282,18 @@ namespace System.Web.Mvc.Sencha.Direct
 
 			private HttpContext context;
 			private HttpRequestBase request;
-			private HttpResponseBase responce;
+			private HttpResponseBase response;
 
 
-			public FakeHttpContext(HttpContext context, HttpRequestBase request, HttpResponseBase responce)
+			public FakeHttpContext(HttpContext context, HttpRequestBase request, HttpResponseBase response)
 				: base(context)
 			{
 				this.context = context;
 				this.request = request;
-				this.responce = responce;
+				this.response = response;
 			}
 
-			public override HttpResponseBase Response { get { return responce; } }
+			public override HttpResponseBase Response { get { return response; } }
 
 			public override HttpRequestBase Request { get { return request; } }
 
@@ -400,9 +400,9 @@ namespace System.Web.Mvc.Sencha.Direct
 
 		}
 
-		private sealed class FakeHttpResponce : HttpResponseWrapper
+		private sealed class FakeHttpResponse : HttpResponseWrapper
 		{
-			public FakeHttpResponce(HttpResponse response, MemoryStream outputStream)
+			public FakeHttpResponse(HttpResponse response, MemoryStream outputStream)
 				: base(response)
 			{
 				Status = "200 OK"; SubStatusCode = 0;
