@@ -263,17 +263,17 @@ namespace System.Web.Mvc.Sencha.Direct
         {
             private HttpContext context;
             private HttpRequestBase request;
-            private HttpResponseBase responce;
+            private HttpResponseBase response;
 
-            public FakeHttpContext(HttpContext context, HttpRequestBase request, HttpResponseBase responce) : base(context) {
+            public FakeHttpContext(HttpContext context, HttpRequestBase request, HttpResponseBase response) : base(context) {
                 this.context = context;
                 this.request = request;
-                this.responce = responce;
+                this.response = response;
             }
 
             public override HttpResponseBase Response {
                 get {
-                    return responce;
+                    return response;
                 }
             }
 

@@ -184,7 +184,7 @@ namespace System.Web.Mvc.Sencha.Direct
 
             MemoryStream outputStream = new MemoryStream(100 * 1024);
 
-            FakeHttpResponce httpResponce = new FakeHttpResponce(curCtx.Response, outputStream);
+            FakeHttpResponse httpResponse = new FakeHttpResponse(curCtx.Response, outputStream);
             FakeHttpRequest httpRequest = new FakeHttpRequest(curCtx.Request)
                 {
                     RawUrlOverride = normalUrl + urlHelper.Action(actionName, controllerName),
@@ -192,7 +192,7 @@ namespace System.Web.Mvc.Sencha.Direct
                     QueryStringOverride = queryVars,
                     ParamsOverride = paramObject
                 };
-            var httpContext = new FakeHttpContext(curCtx, httpRequest, httpResponce);
+            var httpContext = new FakeHttpContext(curCtx, httpRequest, httpResponse);
 
             //--------------------------------------------------------------------------------------------
             // Execute routed request with modified context
@@ -322,19 +322,19 @@ namespace System.Web.Mvc.Sencha.Direct
         {
             private HttpContext context;
             private HttpRequestBase request;
-            private HttpResponseBase responce;
+            private HttpResponseBase response;
 
-            public FakeHttpContext(HttpContext context, HttpRequestBase request, HttpResponseBase responce)
+            public FakeHttpContext(HttpContext context, HttpRequestBase request, HttpResponseBase response)
                 : base(context)
             {
                 this.context = context;
                 this.request = request;
-                this.responce = responce;
+                this.response = response;
             }
 
             public override HttpResponseBase Response
             {
-                get { return responce; }
+                get { return response; }
             }
 
             public override HttpRequestBase Request
@@ -476,9 +476,9 @@ namespace System.Web.Mvc.Sencha.Direct
 
         }
 
-        private sealed class FakeHttpResponce : HttpResponseWrapper
+        private sealed class FakeHttpResponse : HttpResponseWrapper
         {
-            public FakeHttpResponce(HttpResponse response, MemoryStream outputStream)
+            public FakeHttpResponse(HttpResponse response, MemoryStream outputStream)
                 : base(response)
             {
                 Status = "200 OK";

@@ -176,18 +176,18 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts {
             if(convType == null)
                 return TypeDescriptor.GetConverter(descriptor.GetMemberType(metadataMember));
 
-            Type clrConver = null;
+            Type converterType = null;
             foreach(Attribute attribute in descriptor.GetAttributes(metadataMember)) {
                 if(!convType.IsAssignableFrom(attribute.GetType()))
                     continue;
 
                 
-                if(ExtractTypeConverter(attribute, metadataMember, ref clrConver))
+                if(ExtractTypeConverter(attribute, metadataMember, ref converterType))
                     break;
             }
 
-            if(clrConver != null)
-                return (TypeConverter)Activator.CreateInstance(clrConver);
+            if(converterType != null)
+                return (TypeConverter)Activator.CreateInstance(converterType);
             else
                 return TypeDescriptor.GetConverter(descriptor.GetMemberType(metadataMember));
         }
