@@ -514,8 +514,7 @@ namespace Lannera.Direct.Client {
             }
 
             JsonString json = res.Result;
-            Object asynchResult = Deserialize(res.ResultType, json);
-            return asynchResult;
+            return Deserialize(res.ResultType, json);
         }
 
         protected bool AbortRequest(IAsyncResult result) {
