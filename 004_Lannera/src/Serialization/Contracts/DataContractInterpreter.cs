@@ -107,13 +107,13 @@ namespace Lannera.Serialization.Contracts
                     if (!this.IsMemberIncluded(descriptor, type, mi))
                         continue;
 
-                    TypeInfo typeInfo2 = info;
+                    TypeInfo declaringTypeInfo = info;
                     Type declaringType = descriptor.GetDeclaringType(mi);
                     if (declaringType != type)
                     {
-                        typeInfo2 = contract.GetKnownType(declaringType);
+                        declaringTypeInfo = contract.GetKnownType(declaringType);
                     }
-                    MemberInfo memberInfo = new MemberInfo(typeInfo2, mi, descriptor.GetMemberInvoker(mi));
+                    MemberInfo memberInfo = new MemberInfo(declaringTypeInfo, mi, descriptor.GetMemberInvoker(mi));
                     memberInfo.Name = this.GetMemberName(descriptor, typeKind, mi);
                     memberInfo.MemberType = descriptor.GetMemberType(mi);
                     memberInfo.MemberTypeInfo = this.Interpret(contract, descriptor, memberInfo.MemberType);
@@ -175,15 +175,15 @@ namespace Lannera.Serialization.Contracts
             {
                 throw new ArgumentNullException("typeInfo");
             }
-            List<Type> list = new List<Type>(100);
+            List<Type> referencedTypes = new List<Type>(100);
             foreach (MemberInfo memberInfo in typeInfo.Members)
             {
                 foreach (Attribute attribute in memberInfo.Attributes)
                 {
                     if (attribute is KnownTypeAttribute)
                     {
-                        KnownTypeAttribute attribute2 = attribute as KnownTypeAttribute;
-                        list.Add(attribute2.Type);
+                        KnownTypeAttribute knownTypeAttribute = attribute as KnownTypeAttribute;
+                        referencedTypes.Add(knownTypeAttribute.Type);
                     }
                 }
             }
@@ -191,28 +191,28 @@ namespace Lannera.Serialization.Contracts
             {
                 if (attribute is KnownTypeAttribute)
                 {
-                    KnownTypeAttribute attribute2 = attribute as KnownTypeAttribute;
-                    list.Add(attribute2.Type);
+                    KnownTypeAttribute knownTypeAttribute = attribute as KnownTypeAttribute;
+                    referencedTypes.Add(knownTypeAttribute.Type);
                 }
             }
             Type clrType = typeInfo.GetClrType();
             if (clrType.HasElementType)
             {
-                list.Add(clrType.GetElementType());
+                referencedTypes.Add(clrType.GetElementType());
             }
             if (typeInfo.IsDictionary && clrType.IsInstantiationOf(typeof(IDictionary<,>)))
             {
-                list.AddRange(clrType.GetInstantiationArguments(typeof(IDictionary<,>)));
+                referencedTypes.AddRange(clrType.GetInstantiationArguments(typeof(IDictionary<,>)));
             }
             else if (typeInfo.IsEnumerable && !typeInfo.IsDictionary && clrType.IsInstantiationOf(typeof(IEnumerable<>)))
             {
-                list.AddRange(clrType.GetInstantiationArguments(typeof(IEnumerable<>)));
+                referencedTypes.AddRange(clrType.GetInstantiationArguments(typeof(IEnumerable<>)));
             }
-            list.AddRange(clrType.GetInterfaces());
+            referencedTypes.AddRange(clrType.GetInterfaces());
 
-            for (int index = 0; index < list.Count; index++)
+            for (int index = 0; index < referencedTypes.Count; index++)
             {
-                contract.AddKnownType(list[index]);
+                contract.AddKnownType(referencedTypes[index]);
             }
         }
 
@@ -230,9 +230,8 @@ namespace Lannera.Serialization.Contracts
             {
                 if (attribute is TypeConverterAttribute)
                 {
-                    TypeConverterAttribute attribute2 = attribute as TypeConverterAttribute;
-                    Type converterType = Type.GetType(attribute2.ConverterTypeName, false);
-                    return converterType;
+                    TypeConverterAttribute converterAttribute = attribute as TypeConverterAttribute;
+                    return Type.GetType(converterAttribute.ConverterTypeName, false);
                 }
             }
             return null;
@@ -302,8 +301,8 @@ namespace Lannera.Serialization.Contracts
             {
                 if (attribute is DataContractAttribute)
                 {
-                    DataContractAttribute attribute2 = attribute as DataContractAttribute;
-                    string name = attribute2.Name;
+                    DataContractAttribute contractAttribute = attribute as DataContractAttribute;
+                    string name = contractAttribute.Name;
                     if (string.IsNullOrEmpty(name))
                     {
                         continue;
@@ -312,8 +311,8 @@ namespace Lannera.Serialization.Contracts
                 }
                 if ((attribute is DataMemberAttribute) && (typeKind == TypeKind.WithContract))
                 {
-                    DataMemberAttribute attribute3 = attribute as DataMemberAttribute;
-                    string name = attribute3.Name;
+                    DataMemberAttribute memberAttribute = attribute as DataMemberAttribute;
+                    string name = memberAttribute.Name;
                     if (!string.IsNullOrEmpty(name))
                     {
                         return string.Intern(name);
