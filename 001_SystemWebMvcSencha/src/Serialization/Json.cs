@@ -281,11 +281,11 @@ namespace System.Web.Mvc.Sencha.Serialization
         {
             get
             {
-                return m_internalDict[((KeyT)(object)key)];
+                return m_internalDict[(KeyT)key];
             }
             set
             {
-                m_internalDict[((KeyT)(object)key)] = ((ValueT)value);
+                m_internalDict[(KeyT)key] = (ValueT)value;
             }
         }
 
