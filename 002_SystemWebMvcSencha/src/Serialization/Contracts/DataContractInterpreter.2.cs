@@ -38,20 +38,20 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts {
 
 		protected override bool ExtractReferences(Attribute typeRefAttribute, object metadataMember, ref Type[] references)
 		{
-			KnownTypeAttribute knownTypeAttrubute = typeRefAttribute as KnownTypeAttribute;
-			if (knownTypeAttrubute == null)
+			KnownTypeAttribute knownTypeAttribute = typeRefAttribute as KnownTypeAttribute;
+			if (knownTypeAttribute == null)
 				return false;
 
-			if (knownTypeAttrubute.Type != null)
+			if (knownTypeAttribute.Type != null)
 			{
-				references = new Type[] { knownTypeAttrubute.Type };
+				references = new Type[] { knownTypeAttribute.Type };
 				return true;
 			}
 
-			if (String.IsNullOrEmpty(knownTypeAttrubute.MethodName) || metadataMember == null)
+			if (String.IsNullOrEmpty(knownTypeAttribute.MethodName) || metadataMember == null)
 				return false;
 
-			MethodInfo knownTypeMethod = ((Type)metadataMember).GetMethod(knownTypeAttrubute.MethodName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+			MethodInfo knownTypeMethod = ((Type)metadataMember).GetMethod(knownTypeAttribute.MethodName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 			if (knownTypeMethod == null)
 				// method is marked as "knwon type", but does not exist
 				return false;

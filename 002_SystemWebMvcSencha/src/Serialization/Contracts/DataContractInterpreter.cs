@@ -35,19 +35,19 @@ namespace System.Web.Mvc.Sencha.Serialization.Contracts
 
 		protected override bool ExtractReferences(Attribute typeRefAttribute, object metadataMember, ref SysType[] references)
 		{
-			var typeReffrence = typeRefAttribute as KnownTypeAttribute;
-			if (typeReffrence == null)
+			var typeReference = typeRefAttribute as KnownTypeAttribute;
+			if (typeReference == null)
 				return false;
-			if (typeReffrence.Type != null)
+			if (typeReference.Type != null)
 			{
-				references = new SysType[]{ typeReffrence.Type };
+				references = new SysType[]{ typeReference.Type };
 				return true;
 			}
 			else
 			{
-				if (string.IsNullOrEmpty(typeReffrence.MethodName) || (metadataMember == null))
+				if (string.IsNullOrEmpty(typeReference.MethodName) || (metadataMember == null))
 					return false;
-				var method = ((SysType)metadataMember).GetMethod(typeReffrence.MethodName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+				var method = ((SysType)metadataMember).GetMethod(typeReference.MethodName, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 				if (method == null)
 					return false;
 				references = method.Invoke(null, null) as SysType[];
